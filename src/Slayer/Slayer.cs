@@ -4,7 +4,6 @@ using System.Reflection;
 using System.IO;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace Slayer
