@@ -19,8 +19,8 @@ public class DandyStep : SlayerBodyAttack {
     int _buffered = -1;
     protected override string Clip => "dandy";
     protected override float Damage => 0f;  // a dash
-    protected override (int start, int end)[] HitPoses => System.Array.Empty<(int, int)>();
-    protected override (int start, int end) LungePoses => (0, 9);
+    protected override (int First, int Last)[] HitPoses => System.Array.Empty<(int, int)>();
+    protected override (int First, int Last) LungePoses => (0, 9);
     protected override float LungeSpeed => Balance.Number("utility.lunge_speed", 3.2f);
     protected override bool Hover => true;  // it's a dash: the feet never reach the floor
     protected override string Voice => "vsly203";
@@ -31,7 +31,7 @@ public class DandyStep : SlayerBodyAttack {
     protected override float MomentumKept => 0.75f;
     protected override bool ScaleWithAttackSpeed => false;
     protected override bool ActsAfterCancel => false;
-    protected override (int pose, Vector3 position, (string name, int count)[] bakes)[] Sequences => new[] { (1, Vector3.one, new[] { ("sly_403_bake01", 3), ("sly_403_bake02", 4), ("sly_403_bake03", 2), ("sly_403_bake04", 2) }), (7, Vector3.one, new[] { ("sly_403_bake05", 2), ("sly_403_bake06", 3) }) };
+    protected override (int Pose, Vector3 Direction, (string Name, int Pose)[] Effects)[] Sequences => new[] { (1, Vector3.one, new[] { ("sly_403_bake01", 3), ("sly_403_bake02", 4), ("sly_403_bake03", 2), ("sly_403_bake04", 2) }), (7, Vector3.one, new[] { ("sly_403_bake05", 2), ("sly_403_bake06", 3) }) };
 
     public override void OnEnter() {
         base.OnEnter();
@@ -117,10 +117,10 @@ public class Pilebunker : DandyFollowUp {
         * (Universe ? Balance.Number("utility.follow_ups[0].damage_multiplier_under_universe", 1.5f) : 1f);
     protected override float StunSeconds => Balance.Number("utility.follow_ups[0].stun_seconds", 1f);
     protected override float BossDamage => 1f + Balance.Percent("utility.follow_ups[0].boss_damage_bonus_percent", 0.3f);
-    protected override (int start, int end)[] HitPoses => new[] { (2, 6) };
+    protected override (int First, int Last)[] HitPoses => new[] { (2, 6) };
     protected override string HitBoxGroup => "Pile";
     protected override string Voice => "vsly204";
-    protected override (int start, int end) LungePoses => (0, 4);
+    protected override (int First, int Last) LungePoses => (0, 4);
     protected override float LungeSpeed => Balance.Number("utility.follow_ups[0].lunge_speed", 5.6f);
     /// <summary>
     /// With the defaults, 1 s of stun, or 2 s under Universe.
@@ -152,7 +152,7 @@ public class Pilebunker : DandyFollowUp {
     /// </summary>
     protected override float HitStop => SurvivorPush;
 
-    protected override (string name, int pose, float floor, bool net)[] Effects => new[] { ("sly_stone_burst", 1, 1.3f, true) };
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects => new[] { ("sly_stone_burst", 1, 1.3f, true) };
 
     public override void FixedUpdate() {
         base.FixedUpdate();

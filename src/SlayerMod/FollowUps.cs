@@ -24,11 +24,11 @@ namespace SlayerMod
     protected override string Clip => "late";
     protected override float Damage => Balance.Percent("utility.follow_ups[1].damage_percent", 6);
     protected override float StunSeconds => Balance.Number("utility.follow_ups[1].stun_seconds", 0);
-    protected override (int first, int last)[] HitPoses { get; } = { (4, 9) };
+    protected override (int First, int Last)[] HitPoses { get; } = { (4, 9) };
     protected override string HitBoxGroup => "Tall";
     protected override float MaxHitboxPitch => 0;
     protected override string Voice => "vsly206";
-    protected override (int first, int last) LungePoses => (0, 5);
+    protected override (int First, int Last) LungePoses => (0, 5);
     protected override float LungeSpeed => 0.7f;
     static float SlamSpeed => Balance.Number("utility.follow_ups[1].slam_speed", 45);
     static float LargeSlamSpeed => Balance.Number("utility.follow_ups[1].large_slam_speed", 40);
@@ -42,7 +42,7 @@ namespace SlayerMod
     protected override float CrackReach => 3;
     protected override PhysForceFlags ForceFlags => PhysForceFlags.massIsOne;
 
-    protected override (string name, int pose, float scale, bool pin)[] Effects { get; } =
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects { get; } =
       { ("sly_406_floor_impact01", 4, 1, false) };
 
     protected override void ModifyHits(List<OverlapAttack.OverlapInfo> hits)
@@ -83,7 +83,7 @@ namespace SlayerMod
       _swung = true;
 
       if(Rig) SlayerVfx.PlayCrossed(Rig.Root, SwingPivot, SwingCentre, SwingScale, Vector3.up, SwingPose,
-        ("sly_406_bake01", SwingPose), ("sly_406_bake02", SwingPose), ("sly_406_bake03", SwingPose), ("sly_406_bake04", 0));
+        new[] { ("sly_406_bake01", SwingPose), ("sly_406_bake02", SwingPose), ("sly_406_bake03", SwingPose), ("sly_406_bake04", 0) });
     }
   }
 
@@ -111,11 +111,11 @@ namespace SlayerMod
     protected override string Clip => "slide";
     protected override float Damage => Balance.Percent("utility.follow_ups[2].damage_percent", 3);
     protected override float StunSeconds => Balance.Number("utility.follow_ups[2].stun_seconds", 0);
-    protected override (int first, int last)[] HitPoses { get; } = { (2, 8) };
+    protected override (int First, int Last)[] HitPoses { get; } = { (2, 8) };
     protected override string HitBoxGroup => "Sweep";
     protected override float MaxHitboxPitch => 0;
     protected override string Voice => "vsly205";
-    protected override (int first, int last) LungePoses => (1, 8);
+    protected override (int First, int Last) LungePoses => (1, 8);
     protected override float LungeSpeed => Balance.Number("utility.follow_ups[2].lunge_speed", 7.5f);
     protected override float MomentumKept => 0.3f;
     protected override float CarryAfterLunge => 0.2f;
@@ -132,7 +132,7 @@ namespace SlayerMod
       Balance.Number("utility.follow_ups[2].carry_strength_boss", 0.15f),
       false);
 
-    protected override (string name, int pose, float scale, bool pin)[] Effects { get; } =
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects { get; } =
       { ("sly_234_bat_atk", 0, 1, true), ("sly_234_bat_sliding", 2, 1, true) };
 
     public override void OnEnter()
@@ -203,11 +203,11 @@ namespace SlayerMod
     protected override string Clip => "hammer";
     protected override float Damage => Balance.Percent("utility.follow_ups[3].damage_percent", 7);
     protected override float StunSeconds => Balance.Number("utility.follow_ups[3].stun_seconds", 0.5f);
-    protected override (int first, int last)[] HitPoses { get; } = { (StrikePose, 13) };
+    protected override (int First, int Last)[] HitPoses { get; } = { (StrikePose, 13) };
     protected override string HitBoxGroup => "Huge";
     protected override float MaxHitboxPitch => 0;
     protected override string Voice => "vsly207";
-    protected override (int first, int last) LungePoses => (3, AirPose);
+    protected override (int First, int Last) LungePoses => (3, AirPose);
     protected override float LungeSpeed => 1.3f;
     protected override Vector3 Force => Vector3.zero;
     protected override float PushAway => 1;
@@ -219,10 +219,10 @@ namespace SlayerMod
     protected override string HitEffect => "cmn_hit_m";
     protected override string HitSound => "SE_BTL_CMN_Hit_Grap_XL";
 
-    protected override (string name, int pose, float scale, bool pin)[] Effects { get; } =
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects { get; } =
       { ("sly_407_floor_impact01", StrikePose, 2.4f, false) };
 
-    protected override (int pose, Vector3 size, (string name, int bakes)[])[] Sequences { get; } = {
+    protected override (int Pose, Vector3 Direction, (string Name, int Pose)[] Effects)[] Sequences { get; } = {
       (7, Vector3.one, new[] { ("sly_407_bake01", 3), ("sly_407_bake02", 60) }),
       (StrikePose, Vector3.one, new[] { ("sly_407_bake03", 3), ("sly_407_bake04", 0) }),
     };
@@ -341,9 +341,9 @@ namespace SlayerMod
     protected override Vector3 Force => Vector3.zero;
     protected override float Damage => Balance.Percent("special.grab_damage_percent", 1.5f);
     protected override float StunSeconds => Balance.Number("special.grab_stun_seconds", 1);
-    protected override (int first, int last)[] HitPoses { get; } = { (3, 8) };
+    protected override (int First, int Last)[] HitPoses { get; } = { (3, 8) };
     protected override string Voice => "vsly209";
-    protected override (int first, int last) LungePoses => (1, 6);
+    protected override (int First, int Last) LungePoses => (1, 6);
     protected override float LungeSpeed => Balance.Number("special.grab_lunge_speed", 2.2f);
     protected override bool Hover => true;
     protected override string SwingSound => "SE_BTL_CMN_Swing_Grap_Heavy_S";
@@ -357,7 +357,7 @@ namespace SlayerMod
 
     protected override bool ScaleWithAttackSpeed => false;
 
-    protected override (int pose, Vector3 size, (string name, int bakes)[])[] Sequences { get; } = {
+    protected override (int Pose, Vector3 Direction, (string Name, int Pose)[] Effects)[] Sequences { get; } = {
       (3, Vector3.one, new[] { ("sly_408_bake01", 4), ("sly_408_bake02", 4), ("sly_408_bake03", 4) }),
     };
 
@@ -408,7 +408,7 @@ namespace SlayerMod
     protected override string Clip => "bite";
     protected override float Damage => Balance.Percent("special.bite_damage_percent", 5);
     protected override float StunSeconds => Balance.Number("special.bite_stun_seconds", 1);
-    protected override (int first, int last)[] HitPoses { get; } = { (BitePose, 12) };
+    protected override (int First, int Last)[] HitPoses { get; } = { (BitePose, 12) };
     protected override string Voice => "vsly208";
 
     protected override string SwingSound => null;
@@ -423,9 +423,9 @@ namespace SlayerMod
     protected override float CancelFraction => 0.95f;
     protected override bool UsesRisc => false;
     protected override bool GrantsUniverse => true;
-    protected override (string name, int pose)[] Sounds { get; } = {
+    protected override (string Sound, int Pose)[] Sounds { get; } = {
       ("SE_BTL_CMN_Impact_Catch", 0), ("SE_BTL_SLY_13", 2), ("SE_BTL_SLY_12", BitePose) };
-    protected override (string name, int pose, float scale, bool pin)[] Effects { get; } = {
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects { get; } = {
       ("sly_409_attack01", BitePose, 1.5f, true) };
 
     const float BloodScale = 1.5f, BloodDrops = 2.5f, BloodRise = 1, BloodAhead = 0.6f, BloodTurn = 45;

@@ -42,12 +42,12 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
 
     protected override bool ScaleWithAttackSpeed
         => Balance.Flag("primary.scales_with_attack_speed", true);
-    protected override (int start, int end)[] HitPoses => _step == 0
+    protected override (int First, int Last)[] HitPoses => _step == 0
         ? new[] { (2, 4) }     // the sweep's rising arc
         : _step == 1
         ? new[] { (3, 5) }     // the thrust
         : new[] { (6, 7) };    // impact stomp
-    protected override (string name, int pose, float floor, bool net)[] Effects => _step == 0
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects => _step == 0
         ? new[] { ("sly_202_floor_impact01", 2, LaunchForward, false) } // sweep ground ring
         : _step == 1
         ? new[] { ("sly_232_kidou", 5, 1f, true) }  // thrust swing slash
@@ -55,7 +55,7 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
     /// <summary>
     /// The stomp has no baked sequence and returns an empty array, not null.
     /// </summary>
-    protected override (int pose, Vector3 position, (string name, int count)[] bakes)[] Sequences
+    protected override (int Pose, Vector3 Direction, (string Name, int Pose)[] Effects)[] Sequences
         => _step == 0
         ? new[] { (1, Vector3.one, new[] { ("sly_202_bake01", 3), ("sly_202_bake02", 3),
             ("sly_202_bake03", 3), ("sly_202_bake04", 3) }) }
@@ -63,7 +63,7 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
         ? new[] { (3, Vector3.one, new[] { ("sly_232_bake01", 2), ("sly_232_bake02", 2),
             ("sly_232_bake03", 3), ("sly_232_bake04", 3), ("sly_232_bake05", 3) }) }
         : System.Array.Empty<(int, Vector3, (string, int)[])>();
-    protected override (string name, int pose)[] Sounds => _step == 0
+    protected override (string Sound, int Pose)[] Sounds => _step == 0
         ? new[] { ("SE_BTL_SLY_08", 2) }
         : _step == 1
         ? new[] { ("SE_BTL_SLY_07", 1), ("SE_BTL_SLY_11", 3) }
@@ -76,7 +76,7 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
     // each step one box of its own
     protected override string HitBoxGroup => _step == 0 ? "Melee" : _step == 1 ? "Reach" : "Stomp";
     protected override string Voice => _step == 2 ? "vsly103" : null; // only the stomp speaks
-    protected override (int start, int end) LungePoses => (1, 4);
+    protected override (int First, int Last) LungePoses => (1, 4);
     protected override float LungeSpeed => 0.4f;
     // only the sweep keeps the base force
     protected override Vector3 Force => _step == 0 ? base.Force : Vector3.zero;

@@ -9,8 +9,8 @@ public class MappaHunch : SlayerBodyAttack {
     protected override string Clip => "mappa";
     protected override float Damage => Balance.Percent("secondary_options[0].damage_percent", 4.50f);
     protected override float StunSeconds => Balance.Number("secondary_options[0].stun_seconds", 0f);
-    protected override (int start, int end)[] HitPoses => new[] { (4, 12) };
-    protected override (int start, int end) LungePoses => (1, 7);
+    protected override (int First, int Last)[] HitPoses => new[] { (4, 12) };
+    protected override (int First, int Last) LungePoses => (1, 7);
     protected override float LungeSpeed => Balance.Number("secondary_options[0].lunge_speed", 7.5f);
     protected override bool Hover => true;
     protected override bool AimedLunge => true;
@@ -27,7 +27,7 @@ public class MappaHunch : SlayerBodyAttack {
     protected override float PushAway => 1600f;  // enough to launch a 100-mass body clear
     protected override bool ScaleWithAttackSpeed => false;
     // the stone burst only plays on the ground
-    protected override (string name, int pose, float floor, bool net)[] Effects
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects
         => isGrounded
         ? new[] { ("sly_400_bat_atk", 1, 1f, true), ("sly_stone_burst", 1, 1f, true), ("sly_400_punch_sub", 2, 1f, false), ("sly_400_punch_K", 5, 1f, false), ("sly_400_punch_K_ring", 5, 1f, false) }
         : new[] { ("sly_400_bat_atk", 1, 1f, true), ("sly_400_punch_sub", 2, 1f, false), ("sly_400_punch_K", 5, 1f, false), ("sly_400_punch_K_ring", 5, 1f, false) };

@@ -1,7 +1,5 @@
 using EntityStates;
-using HG;
 using RoR2;
-using RoR2.Projectile;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,11 +46,11 @@ namespace SlayerMod
             Balance.Percent("secondary_options[1].on_ground.damage_percent", 4f);
         protected override float StunSeconds =>
             Balance.Number("secondary_options[1].on_ground.stun_seconds", 1f);
-        protected override (int Swing, int Pose)[] HitPoses => new[] { (RisePose, LastHitPose) };
+        protected override (int First, int Last)[] HitPoses => new[] { (RisePose, LastHitPose) };
         protected override string HitBoxGroup => "Wings";
         protected override float MaxHitboxPitch => 0f;
         protected override string Voice => "vsly207";
-        protected override (string Sound, int FrameOfPose)[] Sounds => Rise;
+        protected override (string Sound, int Pose)[] Sounds => Rise;
         protected override string SwingSound => null;
         protected override string HitSound => "SE_BTL_CMN_Hit_Grap_L";
         protected override string HitEffect => "cmn_hit_l";
@@ -72,7 +70,7 @@ namespace SlayerMod
         protected override int CrackPose => RisePose;
         protected override float CrackReach => 0f;
 
-        protected override (string Source, int FrameOfPose, float Scale, bool Attached)[] Effects =>
+        protected override (string Name, int Pose, float Scale, bool Follow)[] Effects =>
             new[] { ("sly_233_attack01", RisePose, 1.5f, false) };
 
         public override void OnEnter()
@@ -197,7 +195,7 @@ namespace SlayerMod
             Balance.Percent("secondary_options[1].in_air.damage_percent_on_the_way_down", 3f);
         protected override float StunSeconds =>
             Balance.Number("secondary_options[1].in_air.stun_seconds", 1f);
-        protected override (int Swing, int Pose)[] HitPoses =>
+        protected override (int First, int Last)[] HitPoses =>
             new[] { (DivePose, DivePose), (LandPose, LandPose + 1) };
         protected override string HitBoxGroup => "Dive";
         protected override float MaxHitboxPitch => 0f;

@@ -1,5 +1,4 @@
 using RoR2;
-using RoR2.CharacterAI;
 using RoR2.ContentManagement;
 using RoR2.Skills;
 using System;
@@ -10,7 +9,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using EntityStates;
 using HarmonyLib;
 using Object = UnityEngine.Object;
@@ -219,13 +217,13 @@ public class SlayerContent : IContentPackProvider
         body.baseMoveSpeed = Balance.Number("character.stats.move_speed", 7f);
         body.baseCrit = Balance.Number("character.stats_inherited_from_mercenary.crit_percent", 1f);
         body.baseAttackSpeed = Balance.Number("character.stats_inherited_from_mercenary.attack_speed", 1f);
-        body.levelArmor = Balance.Number("character.stats_inherited_from_mercenary.armor_per_level");
-        body.levelMoveSpeed = Balance.Number("character.stats_inherited_from_mercenary.move_speed_per_level");
+        body.levelArmor = Balance.Number("character.stats_inherited_from_mercenary.armor_per_level", 0f);
+        body.levelMoveSpeed = Balance.Number("character.stats_inherited_from_mercenary.move_speed_per_level", 0f);
         body.sprintingSpeedMultiplier = Balance.Number("character.stats_inherited_from_mercenary.sprint_multiplier", 1.45f);
         body.baseJumpPower = Balance.Number("character.stats_inherited_from_mercenary.jump_power", 15);
         body.baseJumpCount = Balance.Count("character.stats_inherited_from_mercenary.jumps", 2);
         body.baseAcceleration = Balance.Number("character.stats_inherited_from_mercenary.acceleration", 80);
-        body.baseMaxShield = Balance.Number("character.stats_inherited_from_mercenary.shield");
+        body.baseMaxShield = Balance.Number("character.stats_inherited_from_mercenary.shield", 0f);
         if (Balance.Flag("character.immune_to_executes", true))
             body.bodyFlags |= CharacterBody.BodyFlags.ImmuneToExecutes;
         if (Balance.Flag("character.immune_to_fall_damage", true))
@@ -438,7 +436,7 @@ public class SlayerContent : IContentPackProvider
         };
 
         var primary = (SteppedSkillDef)NewSkill("Gentleman", typeof(Gentleman), "Weapon",
-            Balance.Number("primary.cooldown_seconds"), def: ScriptableObject.CreateInstance<SteppedSkillDef>());
+            Balance.Number("primary.cooldown_seconds", 0f), def: ScriptableObject.CreateInstance<SteppedSkillDef>());
         primary.stepCount = 3;
         primary.stepGraceDuration = Balance.Number("primary.seconds_to_continue_combo", 0.4f);
         primary.interruptPriority = InterruptPriority.Any;

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace SlayerMod {
     /// <summary>The Slayer's rig and clothing — a thin face over CharacterModelKit.</summary>
     public static class SlayerModel {
-        public static readonly (string albedo, string token)[] Palettes = {
+        public static readonly (string tag, string nameToken)[] Palettes = {
             ("albedo_01", "SLAYER_SKIN_01"),
             ("albedo_04", "SLAYER_SKIN_04"), ("albedo_08", "SLAYER_SKIN_08"),
             ("albedo_11", "SLAYER_SKIN_11"), ("albedo_16", "SLAYER_SKIN_16"),
@@ -33,7 +33,7 @@ namespace SlayerMod {
         public static Sprite LoadSprite(string name) => Kit.LoadSprite(name);
         public static Material Skin(string palette) => Kit.Skin(palette);
         public static GameObject Build(string name, Transform parent, List<CharacterModel.RendererInfo> rendererInfos) =>
-            Kit.Build(name, parent, rendererInfos, Palettes[0].albedo.Replace("albedo_", ""));
+            Kit.Build(name, parent, rendererInfos, Palettes[0].tag.Replace("albedo_", ""));
         public static Transform FindBone(GameObject model, string partAndBone) => CharacterModelKit.FindBone(model, partAndBone);
     }
 }

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using BepInEx;
 using HarmonyLib;
 using RoR2;
-using RoR2.Audio;
 using SimpleJSON;
 using Path = System.IO.Path;
 using TMPro;
@@ -14,7 +13,6 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Random = UnityEngine.Random;
 using Debug = UnityEngine.Debug;
-using RoR2.CharacterSpeech;
 using RoR2.ContentManagement;
 
 namespace SlayerMod;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HG;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -67,7 +66,7 @@ public class SuperMappaPunch : SlayerBodyAttack
     protected override int StartPose => ReleasePose;
     protected override bool ForceUniverse => true;
 
-    protected override (string sound, int frame)[] Sounds => new (string, int)[]
+    protected override (string Sound, int Pose)[] Sounds => new (string, int)[]
     {
         ("SE_BTL_SLY_05", ReleasePose),
         ("SE_BTL_CMN_Swing_Grap_Heavy_L", ReleasePose)
@@ -82,9 +81,9 @@ public class SuperMappaPunch : SlayerBodyAttack
     protected override float Damage => Charge >= 1 ? FullChargeDamage : Mathf.Lerp(MinDamage, MaxDamage, Charge);
 
     /// <summary>Only the punch on the way in, not the extra tap at the end.</summary>
-    protected override (int first, int last)[] HitPoses => new[] { (19, 25) };
+    protected override (int First, int Last)[] HitPoses => new[] { (19, 25) };
 
-    protected override (int first, int last) LungePoses => (ReleasePose, 23);
+    protected override (int First, int Last) LungePoses => (ReleasePose, 23);
     protected override float LungeSpeed => Balance.Number("super_options[0].flight_lunge_speed", 16);
 
     protected override bool Hover => true;
@@ -129,7 +128,7 @@ public class SuperMappaPunch : SlayerBodyAttack
     /// <summary>
     /// The rubble and floor stones appear only on the ground.
     /// </summary>
-    protected override (string effect, int frame, float scale, bool attached)[] Effects
+    protected override (string Name, int Pose, float Scale, bool Follow)[] Effects
     {
         get
         {
@@ -155,7 +154,7 @@ public class SuperMappaPunch : SlayerBodyAttack
         }
     }
 
-    protected override (int pose, Vector3 pos, (string effect, int pose)[] fx)[] Sequences =>
+    protected override (int Pose, Vector3 Direction, (string Name, int Pose)[] Effects)[] Sequences =>
         new[] { (19, Vector3.one, new[] { ("sly_502_wear", 30) }) };
 
     protected override float HitStop => 0.05f;
