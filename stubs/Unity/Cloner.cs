@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    internal static class Cloner
+    internal static partial class Cloner
     {
         static readonly Assembly engine = typeof(Object).Assembly;
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
@@ -69,7 +69,6 @@ namespace UnityEngine
             var copy = new GameObject(src.name);
             map[src] = copy;
             copy.layer = src.layer;
-            copy.tag = src.tag;
             copy.SetActiveSilently(src.activeSelf);
             var st = src.transform;
             if (st.GetType() != typeof(Transform)) copy.AddComponent(st.GetType());
@@ -103,7 +102,7 @@ namespace UnityEngine
                     if (t == typeof(Object) || t == typeof(Component) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(ScriptableObject)) continue;
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsNotSerialized) continue;
+                        if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (t == typeof(Behaviour)) { if (f.Name == "enabledSelf") list.Add(f); continue; }
                         if (t.Assembly == engine) { list.Add(f); continue; }
                         if (f.IsInitOnly || f.IsLiteral) continue;
@@ -132,7 +131,8 @@ namespace UnityEngine
             if (t.IsArray) return Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.Assembly == engine) return true;
-            return t.IsClass && t.IsSerializable && !t.IsAbstract && !t.IsInterface;
+            // Unity serializes [Serializable] classes of its own kind only: no generic or System collections besides List<T>.
+            return t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !t.IsGenericType && !(t.Namespace ?? "").StartsWith("System");
         }
 
         static object CopyValue(object v, Dictionary<object, object> map, bool engineField)
@@ -155,7 +155,7 @@ namespace UnityEngine
             }
             if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>)))
                 return engineField ? Activator.CreateInstance(t, v) : v;
-            if (t.Assembly != engine && !t.IsValueType && !t.IsSerializable) return v;
+            if (t.Assembly != engine && !t.IsValueType && !t.IsDefined(typeof(SerializableAttribute), false)) return v;
             if (t.IsValueType && (t.Assembly == engine || t.Assembly == typeof(int).Assembly)) return v;
             if (map.TryGetValue(v, out var done)) return done;
             object copy;
@@ -169,7 +169,7 @@ namespace UnityEngine
             for (var bt = t; bt != null && bt != typeof(object) && bt != typeof(ValueType); bt = bt.BaseType)
                 foreach (var f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     bool eng = bt.Assembly == engine;
                     if (!eng && !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
                     if (!eng && !Serializable(f.FieldType)) continue;

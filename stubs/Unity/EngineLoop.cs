@@ -10,15 +10,10 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     // The host's handle on time: every frame is one fixed step (FixedUpdate, Update, LateUpdate, OnGUI, then deferred destroys).
@@ -39,30 +34,24 @@ namespace UnityEngine
             float dt = Time.fixedDeltaTime;
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
-            Time.deltaTime = dt * Time.timeScale;
+            Time.deltaTime = dt;
             Time.unscaledTime += dt;
-            Time.time += Time.deltaTime;
-            Time.fixedTime += Time.deltaTime;
+            Time.time += dt;
+            Time.fixedTime += dt;
 
             RunStarts();
-            Time.inFixedTimeStep = true;
-            Time.deltaTime = dt * Time.timeScale;
             Send("FixedUpdate");
-            ResumeCoroutines(false, true);
-            Time.inFixedTimeStep = false;
 
             RunStarts();
             Send("Update");
-            foreach (var b in Behaviours()) { if (b.invokes.Count > 0) b.RunInvokes(); }
-            ResumeCoroutines(false, false);
             Send("LateUpdate");
 
             GUI.BeginFrame();
             Event.current = new Event { type = EventType.Repaint };
-            Send("OnGUI");
-            Event.current = null;
+            GUI.inOnGUI = true;
+            try { Send("OnGUI"); }
+            finally { GUI.inOnGUI = false; Event.current = null; }
 
-            ResumeCoroutines(true, false);
             RunDestroys();
         }
 
@@ -111,15 +100,6 @@ namespace UnityEngine
         {
             foreach (var b in Behaviours())
                 if (b.isActiveAndEnabled && b.started && Messages.Has(b.GetType(), message)) Messages.Call(b, message);
-        }
-
-        static void ResumeCoroutines(bool endOfFrame, bool fixedStep)
-        {
-            foreach (var go in GameObject.Live.ToArray())
-                foreach (var c in go.components.ToArray())
-                    if (c is MonoBehaviour mb && mb.coroutines.Count > 0 && Object.Alive(mb) && go.activeInHierarchy)
-                        foreach (var co in mb.coroutines.ToArray())
-                            if (co.Ready(endOfFrame, fixedStep)) co.Step();
         }
     }
 }

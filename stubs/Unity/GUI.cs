@@ -1,19 +1,37 @@
-// Stand-in for UnityEngine IMGUI: GUI calls record what was drawn this frame, so a host can print it.
+// Stand-in for UnityEngine IMGUI: GUI calls inside OnGUI record what was drawn this frame, so a host can print it.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
+    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
     public partial class Event
     {
-        public EventType type { get; set; }
-        public static Event current { get; set; }
+        public EventType type { get; internal set; }
+        public static Event current { get; internal set; }
+    }
+
+    public partial class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap; fontSize = other.fontSize; }
+        public TextAnchor alignment { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public bool wordWrap { get; set; }
+        public int fontSize { get; set; }
+    }
+
+    public sealed partial class GUISkin : ScriptableObject
+    {
+        public GUIStyle label { get; } = new GUIStyle();
     }
 
     public static partial class GUI
     {
-        // One record per Label/DrawTexture call since the frame's OnGUI began.
+        // For the host: one record per Label/DrawTextureWithTexCoords call since this frame's OnGUI began.
         public sealed partial class DrawRecord
         {
             public string Kind;
@@ -22,11 +40,29 @@ namespace UnityEngine
             public Rect Position;
             public Rect TexCoords;
             public Color Color;
-            public override string ToString() => Text != null ? $"{Kind} \"{Text}\" at {Position}" : $"{Kind} {Texture?.name} at {Position}";
+            public GUIStyle Style;
+            public override string ToString() => Text != null ? $"{Kind} \"{Text}\" at {Position} colour {Color}" : $"{Kind} {Texture?.name} {TexCoords} at {Position} colour {Color}";
         }
 
         public static readonly List<DrawRecord> Drawn = new List<DrawRecord>();
         public static Color color { get; set; } = Color.white;
+        internal static bool inOnGUI;
+        static GUISkin defaultSkin;
+
+        static void Check() { if (!inOnGUI) throw new ArgumentException("You can only call GUI functions from inside OnGUI."); }
+
+        public static GUISkin skin { get { Check(); return defaultSkin ??= ScriptableObject.CreateInstance<GUISkin>(); } }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            Check();
+            Drawn.Add(new DrawRecord { Kind = "Label", Text = text, Position = position, Color = color, Style = style });
+        }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
+        {
+            Check();
+            Drawn.Add(new DrawRecord { Kind = "DrawTextureWithTexCoords", Texture = image, Position = position, TexCoords = texCoords, Color = color });
+        }
 
         internal static void BeginFrame() => Drawn.Clear();
     }

@@ -25,13 +25,9 @@ namespace UnityEngine
         }
 
         public Transform transform => components.Count > 0 ? components[0] as Transform : null;
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => active;
         public bool activeInHierarchy => Alive(this) && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -40,9 +36,9 @@ namespace UnityEngine
             RefreshActivation();
         }
 
-        // Delivers Awake/OnEnable or OnDisable to every component of the subtree whose state changed.
         internal void SetActiveSilently(bool value) => active = value;
 
+        // Delivers Awake/OnEnable or OnDisable to every component of the subtree whose state changed.
         internal void RefreshActivation()
         {
             if (!Alive(this)) return;
@@ -71,8 +67,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             AttachComponent(c);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             if (activeInHierarchy) c.Activate();
             return c;
         }
@@ -115,88 +110,29 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results)
+        public T[] GetComponents<T>()
         {
-            results.Clear();
-            foreach (var c in components) if (c is T t && Alive(c)) results.Add(t);
-        }
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (var c in components) if (type.IsInstanceOfType(c) && Alive(c)) l.Add(c);
+            var l = new List<T>();
+            foreach (var c in components) if (c is T t && Alive(c)) l.Add(t);
             return l.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             foreach (var t in GetComponentsInChildren<T>(includeInactive)) return t;
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            foreach (var c in GetComponentsInChildren<Component>(includeInactive)) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectChildren(this, includeInactive, results);
+            var l = new List<T>();
+            CollectChildren(this, includeInactive, l);
+            return l.ToArray();
         }
         static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> results)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
             foreach (var c in go.components) if (c is T t && Alive(c)) results.Add(t);
             foreach (var child in go.transform.children) CollectChildren(child.gameObject, includeInactive, results);
-        }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                var c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) l.AddRange(t.gameObject.GetComponents<T>());
-            return l.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                foreach (var go in Live)
-                    if (go.transform.parent == null && go.activeInHierarchy)
-                    {
-                        var path = name.TrimStart('/');
-                        int i = path.IndexOf('/');
-                        if (i > 0 && go.name == path.Substring(0, i)) { var f = go.transform.Find(path.Substring(i + 1)); if (f) return f.gameObject; }
-                    }
-                return null;
-            }
-            foreach (var go in Live) if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live.FindAll(g => g.tag == tag && g.activeInHierarchy).ToArray();
-        public static GameObject FindWithTag(string tag) => Live.Find(g => g.tag == tag && g.activeInHierarchy);
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (var c in components.ToArray()) if (c is MonoBehaviour && Alive(c)) Messages.Call(c, methodName, value);
         }
     }
 
@@ -208,8 +144,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.CompareTag(t);
 
         internal virtual void Activate()
         {
@@ -217,23 +151,9 @@ namespace UnityEngine
         }
         internal virtual void Deactivate() { }
 
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => go.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null) => go.SendMessage(methodName, value);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -268,9 +188,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 }

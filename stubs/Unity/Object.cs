@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Object: named engine objects whose destruction makes them equal null.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -16,7 +15,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
 
         internal Object ShallowCopy()
         {
@@ -46,7 +44,6 @@ namespace UnityEngine
             EngineLoop.ScheduleDestroy(obj, t);
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         internal static void DestroyNow(Object obj)
@@ -63,30 +60,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, null, null, instantiateInWorldSpace);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, position, rotation, true);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, null, null, false);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, null, null, false);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, position, rotation, true);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, position, rotation, true);
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in FindObjectsOfType<T>()) return o;
-            return null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (var go in GameObject.Live)
-            {
-                if (!go.activeInHierarchy) continue;
-                if (go is T g) list.Add(g);
-                foreach (var c in go.components) if (c is T tc && Alive(c)) list.Add(tc);
-            }
-            return list.ToArray();
-        }
     }
 
     public partial class ScriptableObject : Object

@@ -4,8 +4,8 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4, DXT1 = 10, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
     public partial class UnityException : Exception
@@ -15,8 +15,8 @@ namespace UnityEngine
 
     public partial class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
@@ -28,7 +28,6 @@ namespace UnityEngine
         int mips;
         byte[] data;
         bool readable = true;
-        public bool linear { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -37,20 +36,16 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
         {
             if (width <= 0 || height <= 0) throw new UnityException($"Failed to create texture because of invalid parameters: {width}x{height}.");
-            base.width = width; base.height = height; fmt = textureFormat; this.linear = linear;
+            this.width = width; this.height = height; fmt = textureFormat;
             mips = mipCount <= 0 ? FullChain(width, height) : Math.Min(mipCount, FullChain(width, height));
             data = new byte[TotalSize(fmt, width, height, mips)];
         }
 
-        public override int width { get => base.width; set => throw new UnityException("Texture width can't be set; use Reinitialize."); }
-        public override int height { get => base.height; set => throw new UnityException("Texture height can't be set; use Reinitialize."); }
         public TextureFormat format => fmt;
         public int mipmapCount => mips;
-        public bool isReadable => readable;
 
-        static Texture2D black, white;
-        public static Texture2D blackTexture => black ??= Solid("BlackTexture", new Color32(0, 0, 0, 255));
-        public static Texture2D whiteTexture => white ??= Solid("WhiteTexture", new Color32(255, 255, 255, 255));
+        static Texture2D black;
+        public static Texture2D blackTexture => black ? black : black = Solid("BlackTexture", new Color32(0, 0, 0, 255));
         static Texture2D Solid(string name, Color32 c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -62,7 +57,7 @@ namespace UnityEngine
 
         internal static int FullChain(int w, int h) { int n = 1; while (w > 1 || h > 1) { w = Math.Max(1, w / 2); h = Math.Max(1, h / 2); n++; } return n; }
         static bool Block(TextureFormat f) => f == TextureFormat.DXT1 || f == TextureFormat.DXT5;
-        static int Bpp(TextureFormat f) => f switch { TextureFormat.Alpha8 => 1, TextureFormat.RGB24 => 3, TextureFormat.RGBA32 => 4, TextureFormat.ARGB32 => 4, _ => throw new UnityException($"Unsupported texture format {f}.") };
+        static int Bpp(TextureFormat f) => f == TextureFormat.RGBA32 ? 4 : throw new UnityException($"Unsupported texture format {f}.");
         static int LevelSize(TextureFormat f, int w, int h) => Block(f) ? ((w + 3) / 4) * ((h + 3) / 4) * (f == TextureFormat.DXT1 ? 8 : 16) : w * h * Bpp(f);
         static int TotalSize(TextureFormat f, int w, int h, int mips)
         {
@@ -90,20 +85,11 @@ namespace UnityEngine
             int n = width * height;
             var px = new Color32[n];
             if (Block(fmt)) { Dxt.Decode(data, fmt == TextureFormat.DXT5, width, height, px); return px; }
-            for (int i = 0; i < n; i++)
-                px[i] = fmt switch
-                {
-                    TextureFormat.RGBA32 => new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]),
-                    TextureFormat.ARGB32 => new Color32(data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3], data[i * 4]),
-                    TextureFormat.RGB24 => new Color32(data[i * 3], data[i * 3 + 1], data[i * 3 + 2], 255),
-                    _ => new Color32(255, 255, 255, data[i]),
-                };
+            for (int i = 0; i < n; i++) px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
             return px;
         }
-        public Color[] GetPixels() { var p = GetPixels32(); var c = new Color[p.Length]; for (int i = 0; i < p.Length; i++) c[i] = p[i]; return c; }
-        public Color GetPixel(int x, int y) => GetPixels32()[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
-        public void SetPixels32(Color32[] colors)
+        internal void SetPixels32(Color32[] colors)
         {
             CheckReadable();
             if (colors.Length != width * height) throw new UnityException("SetPixels32: array size does not match the texture.");
@@ -112,17 +98,10 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++)
             {
                 var c = colors[i];
-                switch (fmt)
-                {
-                    case TextureFormat.RGBA32: data[i * 4] = c.r; data[i * 4 + 1] = c.g; data[i * 4 + 2] = c.b; data[i * 4 + 3] = c.a; break;
-                    case TextureFormat.ARGB32: data[i * 4] = c.a; data[i * 4 + 1] = c.r; data[i * 4 + 2] = c.g; data[i * 4 + 3] = c.b; break;
-                    case TextureFormat.RGB24: data[i * 3] = c.r; data[i * 3 + 1] = c.g; data[i * 3 + 2] = c.b; break;
-                    default: data[i] = c.a; break;
-                }
+                data[i * 4] = c.r; data[i * 4 + 1] = c.g; data[i * 4 + 2] = c.b; data[i * 4 + 3] = c.a;
             }
             BuildMips();
         }
-        public void SetPixels(Color[] colors) { var p = new Color32[colors.Length]; for (int i = 0; i < p.Length; i++) p[i] = colors[i]; SetPixels32(p); }
 
         // Box-filtered mip levels after level 0 (uncompressed formats).
         void BuildMips()
@@ -148,8 +127,6 @@ namespace UnityEngine
             }
         }
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
@@ -167,21 +144,10 @@ namespace UnityEngine
             var target = alpha ? TextureFormat.DXT5 : TextureFormat.DXT1;
             var outData = new byte[TotalSize(target, width, height, mips)];
             int w = width, h = height, src = 0, dst = 0, bpp = Bpp(fmt);
-            var saved = (data, fmt);
             for (int level = 0; level < mips; level++)
             {
                 var px = new Color32[w * h];
-                for (int i = 0; i < px.Length; i++)
-                {
-                    int o = src + i * bpp;
-                    px[i] = fmt switch
-                    {
-                        TextureFormat.RGBA32 => new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]),
-                        TextureFormat.ARGB32 => new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]),
-                        TextureFormat.RGB24 => new Color32(data[o], data[o + 1], data[o + 2], 255),
-                        _ => new Color32(255, 255, 255, data[o]),
-                    };
-                }
+                for (int i = 0; i < px.Length; i++) { int o = src + i * bpp; px[i] = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]); }
                 Dxt.Encode(px, w, h, alpha, outData, dst);
                 src += w * h * bpp; dst += LevelSize(target, w, h);
                 w = Math.Max(1, w / 2); h = Math.Max(1, h / 2);
@@ -189,13 +155,13 @@ namespace UnityEngine
             data = outData; fmt = target;
         }
 
-        internal bool Decode(byte[] bytes, bool markNonReadable)
+        internal bool Decode(byte[] bytes)
         {
             ImageResult img;
             try { img = ImageResult.FromMemory(bytes, ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
             if (img == null || img.Width <= 0 || img.Height <= 0) return false;
-            base.width = img.Width; base.height = img.Height;
+            width = img.Width; height = img.Height;
             fmt = TextureFormat.RGBA32;
             if (mips > 1) mips = FullChain(img.Width, img.Height);
             readable = true;
@@ -207,19 +173,18 @@ namespace UnityEngine
                     px[y * img.Width + x] = new Color32(img.Data[s], img.Data[s + 1], img.Data[s + 2], img.Data[s + 3]);
                 }
             SetPixels32(px);
-            if (markNonReadable) readable = false;
             return true;
         }
     }
 
     public static partial class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data, markNonReadable);
+        // Decodes a PNG (or other image StbImageSharp reads) into the texture, which takes the image's size; false on bad data.
+        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
     }
 
     // Block compression: endpoints from the block's extremes, each pixel the nearest palette entry.
-    internal static class Dxt
+    internal static partial class Dxt
     {
         static ushort To565(Color32 c) => (ushort)(((c.r >> 3) << 11) | ((c.g >> 2) << 5) | (c.b >> 3));
         static Color32 From565(ushort v)
@@ -328,17 +293,18 @@ namespace UnityEngine
 
     public sealed partial class Sprite : Object
     {
+        Sprite() { }
+
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) return null;
             // The pivot is given as a fraction of the rect and kept in pixels.
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), name = texture.name };
         }
     }
 }

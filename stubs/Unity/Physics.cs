@@ -1,0 +1,137 @@
+// Stand-in for Unity physics: the world is one flat ground plane at y = 0 on the "World" layer; casts hit it, nothing else is solid.
+using System;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public partial struct LayerMask
+    {
+        // Unity's built-in layers; other names get the free user layers (8 and up) in the order they are first asked for.
+        static readonly string[] names = new string[32];
+        static LayerMask()
+        {
+            names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI";
+        }
+
+        int mask;
+        public static implicit operator int(LayerMask m) => m.mask;
+        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
+
+        public static int NameToLayer(string layerName)
+        {
+            lock (names)
+            {
+                int i = Array.IndexOf(names, layerName);
+                if (i >= 0) return i;
+                if (string.IsNullOrEmpty(layerName)) return -1;
+                for (i = 8; i < 32; i++) if (names[i] == null) { names[i] = layerName; return i; }
+                return -1;
+            }
+        }
+    }
+
+    public partial struct RaycastHit
+    {
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+    }
+
+    public static partial class Physics
+    {
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        static int WorldLayer => LayerMask.NameToLayer("World");
+
+        static bool Hits(int layerMask) => (layerMask & (1 << WorldLayer)) != 0;
+
+        // A sphere of radius r whose centre moves from `from` along dir; touches the ground when its centre is r above it.
+        static bool Sweep(Vector3 from, float r, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            hit = default;
+            if (!Hits(layerMask)) return false;
+            var d = direction.normalized;
+            if (d.sqrMagnitude < 1e-12f || from.y < 0f) return false;
+            if (from.y < r)
+            {
+                // Starts already touching: a hit at distance zero.
+                hit = new RaycastHit { point = new Vector3(from.x, 0f, from.z), normal = Vector3.up, distance = 0f };
+                return true;
+            }
+            if (d.y >= 0f) return false;
+            float t = (from.y - r) / -d.y;
+            if (t > maxDistance) return false;
+            var c = from + d * t;
+            hit = new RaycastHit { point = new Vector3(c.x, 0f, c.z), normal = Vector3.up, distance = t };
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+            => Sweep(origin, 0f, direction, out hitInfo, maxDistance, layerMask);
+
+        // Triggers are never solid here, so the trigger option changes nothing.
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Sweep(origin, radius, direction, out hitInfo, maxDistance, layerMask);
+
+        // The capsule's lower end sphere is the one that meets the ground first (its middle when level).
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var low = Math.Abs(point1.y - point2.y) < 1e-6f ? (point1 + point2) * 0.5f : point1.y < point2.y ? point1 : point2;
+            return Sweep(low, radius, direction, out hitInfo, maxDistance, layerMask);
+        }
+    }
+
+    public partial class Collider : Component
+    {
+        // World-space axis-aligned box around the shape.
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+    }
+
+    public sealed partial class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public override Bounds bounds
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
+                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r));
+            }
+        }
+    }
+
+    public sealed partial class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        // 0 is x, 1 is y, 2 is z.
+        public int direction { get; set; } = 1;
+        public override Bounds bounds
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                float scaleAlong = Mathf.Abs(direction == 0 ? s.x : direction == 2 ? s.z : s.y);
+                float r = radius * (direction == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)) : direction == 2 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)) : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)));
+                float half = Mathf.Max(height * scaleAlong * 0.5f - r, 0f);
+                var axis = direction == 0 ? transform.right : direction == 2 ? transform.forward : transform.up;
+                var ext = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z)) * half + Vector3.one * r;
+                return new Bounds(transform.TransformPoint(center), ext * 2f);
+            }
+        }
+    }
+
+    public sealed partial class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        // The position is the object's own.
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+    }
+}
