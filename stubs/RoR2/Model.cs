@@ -68,6 +68,19 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
+        public int currentSkinIndex { get; private set; } = -1;
+
+        /// <summary>Puts the skin's materials on its renderers and makes its renderer list the model's.</summary>
+        public void ApplySkin(int skinIndex)
+        {
+            if (skinIndex < 0 || skinIndex >= skins.Length) return;
+            currentSkinIndex = skinIndex;
+            var infos = skins[skinIndex].skinDefParams.rendererInfos;
+            foreach (var info in infos)
+                if (info.renderer) info.renderer.sharedMaterial = info.defaultMaterial;
+            var model = GetComponent<CharacterModel>();
+            if (model) model.baseRendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
+        }
     }
 
     /// <summary>A part of a body that attacks can find and hurt.</summary>

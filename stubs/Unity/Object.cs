@@ -46,6 +46,15 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
+        /// <summary>Every live component of the type on an active object.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component
+        {
+            var found = new System.Collections.Generic.List<T>();
+            foreach (var go in GameObject.Live.ToArray())
+                if (go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
+            return found.ToArray();
+        }
+
         internal static void DestroyNow(Object obj)
         {
             if (!Alive(obj)) return;
