@@ -159,6 +159,19 @@ namespace RoR2Host
             return body;
         }
 
+        /// <summary>A new stage: every body and its master go, and the player's buttons are let go.</summary>
+        public void Reset()
+        {
+            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray())
+            {
+                if (body.master) Object.Destroy(body.master.gameObject);
+                Object.Destroy(body.gameObject);
+            }
+            Held.Clear();
+            Slayer = null;
+            EngineLoop.Frame();
+        }
+
         public void Aim(Vector3 direction) => Slayer.inputBank.aimDirection = direction;
         public void Move(Vector3 direction) => Slayer.inputBank.moveVector = direction;
 
