@@ -39,15 +39,20 @@ namespace RoR2Host
         readonly Dictionary<EntityStateMachine, Type> _states = new Dictionary<EntityStateMachine, Type>();
         readonly Dictionary<CharacterBody, int[]> _buffs = new Dictionary<CharacterBody, int[]>();
         readonly HashSet<CharacterBody> _dead = new HashSet<CharacterBody>();
-        readonly HashSet<VfxInstance> _effects = new HashSet<VfxInstance>();
+        readonly HashSet<MonoBehaviour> _effects = new HashSet<MonoBehaviour>();
         readonly Camera _camera;
         int _voices;
+        bool _falls;
         string _drawn = "";
 
         Game()
         {
             NetworkServer.active = true;
             StandInAssets.RegisterAll();
+            // The game's console and its sound settings (0-100), there before any mod loads.
+            RoR2.Console.instance = new RoR2.Console();
+            foreach (var setting in new[] { "volume_master", "volume_sfx" })
+                RoR2.Console.instance.RegisterConVar(new RoR2.ConVar.BaseConVar(setting, "100"));
             Report("game", "loading the plug-in");
             // BepInEx finds the plug-in class in the assembly and puts it on a GameObject, which runs its Awake.
             var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "SlayerMod.dll"));
@@ -73,7 +78,8 @@ namespace RoR2Host
             Camera.main = _camera;
             GlobalEventManager.onServerDamageDealt += report => Report("damage",
                 $"{Name(report.attackerBody)} hit {Name(report.victimBody)} for {report.damageDealt:0.#}" +
-                $"{(report.damageInfo.crit ? " (crit)" : "")}, health left {report.victim.health:0.#}");
+                $"{(report.damageInfo.crit ? " (crit)" : "")}, health left {report.victim.health:0.#}" +
+                (report.victim.GetComponent<IPhysMotor>() is { } m && m.velocity != Vector3.zero ? $", velocity {m.velocity}" : ""));
             NetworkServer.onMessageDelivered += (id, size, handlers) => Report("net", $"message {id} ({size} bytes) to {handlers} handler(s)");
         }
 
@@ -118,10 +124,13 @@ namespace RoR2Host
             Report("select", $"display plays {Clip(model.GetComponent<SlayerRig>())}");
             for (int i = 0; i < screen.transform.childCount; i++)
             {
-                var strip = screen.transform.GetChild(i);
-                var texts = strip.GetComponentsInChildren<TMP_Text>();
-                Report("select", $"{strip.name}: " + string.Join(", ", texts.Select(t =>
-                    $"column {t.GetPreferredValues(t.text, t.rectTransform.rect.width, 0f).y:0} high at font {t.fontSize:0.#}")));
+                // The hover text as the layout lays it: its own height, or the height a layout element asks for,
+                // the first column ending its bottom margin short of that.
+                var text = screen.transform.GetChild(i).GetComponent<HGButton>().hoverLanguageTextMeshController.GetComponent<TMP_Text>();
+                var layout = text.GetComponent<UnityEngine.UI.LayoutElement>();
+                Report("select", $"{screen.transform.GetChild(i).name}: font {text.fontSize:0.#}, " + (layout && layout.enabled
+                    ? $"columns {layout.preferredHeight - text.margin.w:0} and {layout.preferredHeight:0} high"
+                    : $"one column {text.GetPreferredValues(text.text, text.rectTransform.rect.width, 0f).y:0} high"));
             }
         }
 
@@ -144,7 +153,8 @@ namespace RoR2Host
             // The stage fades in from black over a second.
             FadeToBlackManager.fadeAmount = 1f;
             Report("spawn", $"Slayer: secondary {Language.GetString(secondarySlot.skillDef.skillNameToken)}, " +
-                $"super {Language.GetString(superSlot.skillDef.skillNameToken)}, skin {skin}");
+                $"super {Language.GetString(superSlot.skillDef.skillNameToken)}, skin {skin} (" + string.Join(", ", Slayer.modelLocator.modelTransform
+                .GetComponentsInChildren<Renderer>(true).Select(r => r.sharedMaterial ? r.sharedMaterial.name : "none").Distinct()) + ")");
             return Slayer;
         }
 
@@ -200,6 +210,22 @@ namespace RoR2Host
             });
         }
 
+        /// <summary>The Slayer picks up an item, named as the game's content names it (DLC1Content.Items).</summary>
+        public void Give(string item, int count = 1)
+        {
+            Slayer.master.inventory.GiveItem((ItemDef)typeof(DLC1Content.Items).GetField(item).GetValue(null), count);
+            Report("item", $"Slayer picks up {count} {item}");
+        }
+
+        /// <summary>The game puts the Slayer somewhere else (as after falling out of the map) and tells its teleport handlers.</summary>
+        public void Teleport(Vector3 position)
+        {
+            var from = Slayer.transform.position;
+            Slayer.characterMotor.Motor.SetPosition(position);
+            foreach (var handler in Slayer.GetComponents<ITeleportHandler>()) handler.OnTeleport(from, position);
+            Report("teleport", $"Slayer from {from} to {position}");
+        }
+
         /// <summary>One frame: the player's input, the fade, the engine loop, then what changed.</summary>
         public void Tick()
         {
@@ -238,8 +264,17 @@ namespace RoR2Host
                 _buffs[body] = counts;
                 if (!body.healthComponent.alive && _dead.Add(body)) Report("death", $"{Name(body)} died");
             }
+            bool falls = Slayer && (Slayer.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) == 0;
+            if (Slayer && falls != _falls) Report("flags", $"Slayer {(falls ? "takes" : "ignores")} fall damage");
+            _falls = falls;
             foreach (var effect in Object.FindObjectsOfType<VfxInstance>())
                 if (_effects.Add(effect)) Report("effect", effect.name.Replace("(Clone)", ""));
+            // Looks made in code: bat swarms, glide looks and sky covers, from when they show to when they go.
+            foreach (var look in Object.FindObjectsOfType<BatSwarm>().Concat<MonoBehaviour>(Object.FindObjectsOfType<GlideLook>()).Concat(Object.FindObjectsOfType<SkyFade>()))
+                if (_effects.Add(look)) Report("effect", $"{look.GetType().Name} {look.name}" + (look is BatSwarm ? $" of {look.transform.childCount} bats" : "") +
+                    (look.transform.parent ? $" on {look.transform.parent.name}" : ""));
+            foreach (var gone in _effects.Where(e => !e && !(e is VfxInstance)))
+                Report("effect", $"{gone.GetType().Name} gone");
             _effects.RemoveWhere(e => !e);
             if (SlayerAudio.ActiveVoices != _voices)
             {
@@ -259,6 +294,10 @@ namespace RoR2Host
             return ((ClipData)field.GetValue(rig)).Name;
         }
 
+        /// <summary>The rate the rig plays that clip at, 1 being the clip's own.</summary>
+        public static float Rate(SlayerRig rig) => rig ? (float)typeof(SlayerRig)
+            .GetField(rig.ActionPlaying ? "_actionSpeed" : "_locoSpeed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig) : 0f;
+
         public void Status()
         {
             var body = Slayer;
@@ -266,7 +305,7 @@ namespace RoR2Host
             var rig = body.modelLocator.modelTransform.GetComponent<SlayerRig>();
             Report("status", $"Slayer at {body.transform.position}, velocity {body.characterMotor.velocity}, " +
                 $"grounded {body.characterMotor.isGrounded}, health {body.healthComponent.health:0.#}/{body.healthComponent.fullHealth:0.#}, " +
-                $"sprinting {body.isSprinting}, clip {Clip(rig)}");
+                $"sprinting {body.isSprinting}, clip {Clip(rig)}" + (Rate(rig) != 1f ? $" at {Rate(rig):0.##}x" : ""));
             Report("status", "states: " + string.Join(", ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName} {m.state?.GetType().Name}")));
             Report("status", "skills: " + string.Join(", ", body.GetComponents<GenericSkill>().Select(s =>
                 $"{s.skillName} {s.skillDef?.skillName} {s.stock}/{s.maxStock}" + (s.cooldownRemaining > 0 ? $" ({s.cooldownRemaining:0.0}s)" : ""))));

@@ -30,8 +30,12 @@ while ((line = input.ReadLine()) != null)
         case "press": game.Press(words[1], words.Length > 2 ? F(words[2]) : 0f); break;
         case "wait": game.Wait(F(words[1])); break;
         case "hurt": game.Hurt(F(words[1])); break;
+        case "item": game.Give(words[1], words.Length > 2 ? int.Parse(words[2]) : 1); break;
+        case "teleport": game.Teleport(new Vector3(F(words[1]), F(words[2]), F(words[3]))); break;
         case "status": game.Status(); break;
-        case "quit": return;
+        case "reset": game.Reset(); break;
+        case "quit": Application.Quit(); return;
         default: System.Console.WriteLine($"unknown command: {words[0]}"); break;
     }
 }
+Application.Quit();

@@ -64,7 +64,7 @@ namespace SlayerMod
         protected override float CancelFraction => Hitting ? 1f : 0.6f;
         protected override Vector3 Force => Vector3.zero;
         protected override float PushAway => 1f;
-        protected override PhysForceFlags ForceFlags => PhysForceFlags.disableAirControlUntilCollision;
+        protected override PhysForceFlags ForceFlags => PhysForceFlags.massIsOne | PhysForceFlags.disableAirControlUntilCollision;
         protected override DamageTypeCombo DamageType =>
             new DamageTypeCombo(RoR2.DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
         protected override int CrackPose => RisePose;
@@ -209,7 +209,7 @@ namespace SlayerMod
         protected override float CancelFraction => 0.92f;
         protected override Vector3 Force => Vector3.zero;
         protected override float PushAway => 1f;
-        protected override PhysForceFlags ForceFlags => PhysForceFlags.disableAirControlUntilCollision;
+        protected override PhysForceFlags ForceFlags => PhysForceFlags.massIsOne | PhysForceFlags.disableAirControlUntilCollision;
         protected override DamageTypeCombo DamageType =>
             new DamageTypeCombo(RoR2.DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
 

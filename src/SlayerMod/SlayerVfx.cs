@@ -905,6 +905,10 @@ namespace SlayerMod
 		/// </summary>
 		public static void PlayAreaRing(Vector3 position, Vector3 normal, float radius)
         {
+            if (!_shader)
+            {
+                return;
+            }
             if (!_ring)
             {
                 _ring = BuildRing();

@@ -146,6 +146,12 @@ namespace RoR2
             damage = baseDamage + levelDamage * levels;
             attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
             crit = baseCrit + levelCrit * levels;
+            // Skill slots start over from the items: a Lysate Cell gives the special 0.67 of its cooldown and a charge per cell.
+            var skills = skillLocator;
+            int cells = inventory ? inventory.GetItemCountEffective(DLC1Content.Items.EquipmentMagazineVoid) : 0;
+            if (skills)
+                foreach (var slot in new[] { skills.primary, skills.secondary, skills.utility, skills.special })
+                    if (slot) { slot.cooldownScale = slot == skills.special && cells > 0 ? 0.67f : 1f; slot.SetBonusStockFromBody(slot == skills.special ? cells : 0); }
             var health = healthComponent;
             if (health) health.OnMaxHealthChanged(oldMax, maxHealth);
             onRecalculateStats?.Invoke(this);
@@ -238,7 +244,13 @@ namespace RoR2
     {
         readonly Dictionary<ItemDef, int> _counts = new();
         public int GetItemCountEffective(ItemDef itemDef) => itemDef && _counts.TryGetValue(itemDef, out int n) ? n : 0;
-        public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) _counts[itemDef] = Math.Max(0, GetItemCountEffective(itemDef) + count); }
+        /// <summary>The item joins the count, and the bodies of this inventory's master take it into their stats.</summary>
+        public void GiveItem(ItemDef itemDef, int count = 1)
+        {
+            if (!itemDef) return;
+            _counts[itemDef] = Math.Max(0, GetItemCountEffective(itemDef) + count);
+            foreach (var body in CharacterBody.readOnlyInstancesList) if (body.inventory == this) body.RecalculateStats();
+        }
     }
 
     public enum BuffIndex { None = -1 }

@@ -123,7 +123,9 @@ namespace EntityStates
             var body = characterBody;
             Vector3 move = input ? input.moveVector : Vector3.zero;
             if (motor) motor.moveDirection = move;
-            if (characterDirection) characterDirection.moveVector = move;
+            // In aim mode (the aim timer running) the body turns to the flat aim, not to its walk.
+            var aim = input && body && body.aimTimer > 0f ? Vector3.ProjectOnPlane(input.aimDirection, Vector3.up) : Vector3.zero;
+            if (characterDirection) characterDirection.moveVector = aim.sqrMagnitude > 1e-4f ? aim : move;
             if (!input) return;
             if (body) body.isSprinting = input.sprint.down && move.sqrMagnitude > 0.01f;
 

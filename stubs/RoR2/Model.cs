@@ -70,17 +70,29 @@ namespace RoR2
         public SkinDef[] skins = Array.Empty<SkinDef>();
         public int currentSkinIndex { get; private set; } = -1;
 
-        /// <summary>Puts the skin's materials on its renderers and makes its renderer list the model's.</summary>
+        /// <summary>
+        /// Puts the skin's materials on this model's renderers and makes its renderer list the model's; the
+        /// skin names renderers of its root object, so each is found here by its path under that root.
+        /// </summary>
         public void ApplySkin(int skinIndex)
         {
             if (skinIndex < 0 || skinIndex >= skins.Length) return;
             currentSkinIndex = skinIndex;
-            var infos = skins[skinIndex].skinDefParams.rendererInfos;
-            foreach (var info in infos)
-                if (info.renderer) info.renderer.sharedMaterial = info.defaultMaterial;
+            var skin = skins[skinIndex];
+            var infos = (CharacterModel.RendererInfo[])skin.skinDefParams.rendererInfos.Clone();
+            for (int i = 0; i < infos.Length; i++)
+            {
+                if (!infos[i].renderer) continue;
+                var path = skin.rootObject ? PathUnder(skin.rootObject.transform, infos[i].renderer.transform) : null;
+                if (path != null) infos[i].renderer = (path == "" ? transform : transform.Find(path))?.GetComponent<Renderer>();
+                if (infos[i].renderer) infos[i].renderer.sharedMaterial = infos[i].defaultMaterial;
+            }
             var model = GetComponent<CharacterModel>();
-            if (model) model.baseRendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
+            if (model) model.baseRendererInfos = infos;
         }
+
+        static string PathUnder(Transform root, Transform t) =>
+            t == root ? "" : !t.parent ? null : PathUnder(root, t.parent) is { } up ? (up == "" ? t.name : up + "/" + t.name) : null;
     }
 
     /// <summary>A part of a body that attacks can find and hurt.</summary>
