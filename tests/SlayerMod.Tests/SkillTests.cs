@@ -268,7 +268,8 @@ namespace SlayerMod.Tests
             float start = Time.fixedTime;
             Game.Press("secondary");
             while (!(Body.state is ItsLate)) Game.Tick();
-            Assert.Equal(44f * 0.2f / 60f, Time.fixedTime - start, 1);
+            // 20 % of the 44-frame clip, within a frame either way.
+            Assert.InRange(Time.fixedTime - start, 44f * 0.2f / 60f - 0.02f, 44f * 0.2f / 60f + 0.02f);
             Assert.Equal("SlayerGentleman", Skill(slayer.skillLocator.primary));
         }
 
