@@ -217,13 +217,13 @@ public class SlayerContent : IContentPackProvider
         body.baseMoveSpeed = Balance.Number("character.stats.move_speed", 7f);
         body.baseCrit = Balance.Number("character.stats_inherited_from_mercenary.crit_percent", 1f);
         body.baseAttackSpeed = Balance.Number("character.stats_inherited_from_mercenary.attack_speed", 1f);
-        body.levelArmor = Balance.Number("character.stats_inherited_from_mercenary.armor_per_level", 0f);
-        body.levelMoveSpeed = Balance.Number("character.stats_inherited_from_mercenary.move_speed_per_level", 0f);
+        body.levelArmor = Balance.Number("character.stats_inherited_from_mercenary.armor_per_level", body.levelArmor);
+        body.levelMoveSpeed = Balance.Number("character.stats_inherited_from_mercenary.move_speed_per_level", body.levelMoveSpeed);
         body.sprintingSpeedMultiplier = Balance.Number("character.stats_inherited_from_mercenary.sprint_multiplier", 1.45f);
         body.baseJumpPower = Balance.Number("character.stats_inherited_from_mercenary.jump_power", 15);
         body.baseJumpCount = Balance.Count("character.stats_inherited_from_mercenary.jumps", 2);
         body.baseAcceleration = Balance.Number("character.stats_inherited_from_mercenary.acceleration", 80);
-        body.baseMaxShield = Balance.Number("character.stats_inherited_from_mercenary.shield", 0f);
+        body.baseMaxShield = Balance.Number("character.stats_inherited_from_mercenary.shield", body.baseMaxShield);
         if (Balance.Flag("character.immune_to_executes", true))
             body.bodyFlags |= CharacterBody.BodyFlags.ImmuneToExecutes;
         if (Balance.Flag("character.immune_to_fall_damage", true))

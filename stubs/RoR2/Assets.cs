@@ -150,8 +150,6 @@ namespace RoR2
 
             var rigidbody = go.AddComponent<Rigidbody>();
             rigidbody.mass = spec.flying ? 50f : 100f;
-            rigidbody.useGravity = false;
-            rigidbody.isKinematic = !spec.flying;
             if (spec.flying)
             {
                 var flyer = go.AddComponent<RigidbodyMotor>();

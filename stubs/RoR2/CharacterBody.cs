@@ -56,12 +56,11 @@ namespace RoR2
         public float damage { get; private set; }
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }
-        public float critMultiplier { get; private set; } = 2f;
+        public float critMultiplier { get; } = 2f;
 
         public event Action<CharacterBody> onRecalculateStats;
 
         float _level = 1f;
-        public float level { get => _level; set { _level = Mathf.Max(1f, value); _statsDirty = true; } }
         bool _sprinting;
         public bool isSprinting { get => _sprinting; set { if (_sprinting != value) { _sprinting = value; _statsDirty = true; } } }
         public float aimTimer { get; private set; }
@@ -170,7 +169,6 @@ namespace RoR2
         // Buffs, counted by catalog index.
         public int GetBuffCount(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < _buffs.Length ? _buffs[(int)buffIndex] : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffIndex buffIndex) => GetBuffCount(buffIndex) > 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
         public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
         public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
@@ -235,8 +233,6 @@ namespace RoR2
     {
         public CameraRigController cameraRigController;
     }
-
-    public enum ItemIndex { None = -1 }
 
     public class ItemDef : ScriptableObject { }
 

@@ -37,11 +37,8 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> _assets = new();
-        public int Count => _assets.Count;
-        public T this[int index] => _assets[index];
         public void Add(T[] newAssets) { foreach (var a in newAssets) if (a != null && !_assets.Contains(a)) _assets.Add(a); }
         public void CopyFrom(NamedAssetCollection<T> other) { _assets.Clear(); _assets.AddRange(other._assets); }
-        public T[] ToArray() => _assets.ToArray();
         public IEnumerator<T> GetEnumerator() => _assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -88,21 +85,18 @@ namespace RoR2.ContentManagement
             return providers;
         }
 
-        /// <summary>Numbers the game's own buffs first, then every pack's, and lists bodies and survivors.</summary>
+        /// <summary>Numbers the game's own buffs first, then every pack's, and lists the survivors.</summary>
         public static void SetContentPacks(IEnumerable<ContentPack> packs)
         {
             allContentPacks = new List<ContentPack>(packs).ToArray();
             var buffs = new List<BuffDef>(RoR2Content.buffDefs);
-            var bodies = new List<GameObject>();
             var survivors = new List<SurvivorDef>();
             foreach (var pack in allContentPacks)
             {
                 buffs.AddRange(pack.buffDefs);
-                bodies.AddRange(pack.bodyPrefabs);
                 survivors.AddRange(pack.survivorDefs);
             }
             BuffCatalog.SetBuffDefs(buffs.ToArray());
-            BodyCatalog.SetBodyPrefabs(bodies.ToArray());
             SurvivorCatalog.SetSurvivorDefs(survivors.ToArray());
         }
     }
@@ -123,13 +117,6 @@ namespace RoR2
         public float desiredSortPosition;
     }
 
-    public static class BodyCatalog
-    {
-        static GameObject[] _prefabs = Array.Empty<GameObject>();
-        public static void SetBodyPrefabs(GameObject[] newBodyPrefabs) => _prefabs = (GameObject[])newBodyPrefabs.Clone();
-        public static GameObject FindBodyPrefab(string bodyName) => Array.Find(_prefabs, p => p && p.name == bodyName);
-    }
-
     public static class SurvivorCatalog
     {
         static SurvivorDef[] _defs = Array.Empty<SurvivorDef>();
@@ -141,8 +128,6 @@ namespace RoR2
             _defs = (SurvivorDef[])newSurvivorDefs.Clone();
             Array.Sort(_defs, (a, b) => a.desiredSortPosition.CompareTo(b.desiredSortPosition));
         }
-
-        public static SurvivorDef FindSurvivorDef(string cachedName) => Array.Find(_defs, d => d && d.cachedName == cachedName);
     }
 
     public static class RoR2Application

@@ -13,7 +13,7 @@ namespace EntityStates
     {
         [SerializeField] private Type _stateType;
         public SerializableEntityStateType(Type stateType) { _stateType = stateType; }
-        public Type stateType { get => _stateType; set => _stateType = value; }
+        public Type stateType => _stateType;
         public EntityState Instantiate() => _stateType == null ? null : (EntityState)Activator.CreateInstance(_stateType);
     }
 

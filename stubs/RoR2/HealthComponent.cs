@@ -54,7 +54,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
         /// <summary>Set when the hit was refused (an invincible victim).</summary>
         public bool rejected;
     }
@@ -97,7 +96,7 @@ namespace RoR2
         readonly List<IOnIncomingDamageServerReceiver> _receivers = new();
 
         public CharacterBody body => GetComponent<CharacterBody>();
-        public float health { get => _health; private set => _health = value; }
+        public float health => _health;
         public float Networkhealth { get => _health; set => _health = value; }
         public float fullHealth => body ? body.maxHealth : 0f;
         public float combinedHealth => _health;

@@ -42,7 +42,6 @@ namespace RoR2
         [Serializable]
         public struct LightInfo
         {
-            public Light light;
         }
 
         public CharacterBody body;

@@ -29,13 +29,11 @@ namespace RoR2
         {
             public bool down;
             public bool justPressed;
-            public bool justReleased;
 
             /// <summary>Takes this tick's held state; the edges compare it to the last one.</summary>
             public void PushState(bool newState)
             {
                 justPressed = newState && !down;
-                justReleased = !newState && down;
                 down = newState;
             }
         }
@@ -207,23 +205,17 @@ namespace RoR2
 
 namespace KinematicCharacterController
 {
-    /// <summary>The low-level mover under CharacterMotor: placement, ungrounding, and the layers it collides with.</summary>
+    /// <summary>The low-level mover under CharacterMotor: placement and ungrounding.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
         /// <summary>While positive, the motor keeps off the ground.</summary>
         public float ungroundSeconds;
-        public LayerMask CollidableLayers;
 
         public void ForceUnground(float time = 0.1f) => ungroundSeconds = Mathf.Max(ungroundSeconds, time);
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
 
-        /// <summary>The world always; other bodies only while this one is not on the fake-actor layer.</summary>
-        public void RebuildCollidableLayers()
-        {
-            int mask = LayerIndex.world.mask;
-            if (gameObject.layer != LayerIndex.fakeActor.intVal) mask |= 1 << gameObject.layer;
-            CollidableLayers = mask;
-        }
+        /// <summary>Only the ground is solid here, so there are no layers to rebuild.</summary>
+        public void RebuildCollidableLayers() { }
     }
 }

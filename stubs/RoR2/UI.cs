@@ -139,7 +139,6 @@ namespace RoR2
     public class CameraRigController : MonoBehaviour
     {
         public CameraModes.CameraModeBase cameraMode;
-        public float fov = 60f;
         CameraModes.CameraModeBase.CameraModeContext cameraModeContext;
 
         void Awake() => cameraModeContext.cameraRigController = this;
@@ -161,7 +160,6 @@ namespace RoR2.CameraModes
             var rig = context.cameraRigController;
             if (!rig) return;
             rig.transform.SetPositionAndRotation(cameraStateToMatch.position, cameraStateToMatch.rotation);
-            rig.fov = cameraStateToMatch.fov;
         }
     }
 }

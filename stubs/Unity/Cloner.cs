@@ -131,7 +131,7 @@ namespace UnityEngine
             if (t.IsArray) return Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.Assembly == engine) return true;
-            // Unity serializes [Serializable] classes of its own kind only: no generic or System collections besides List<T>.
+            // Copies [Serializable] classes only: no generic or System collections besides List<T>.
             return t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !t.IsGenericType && !(t.Namespace ?? "").StartsWith("System");
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AnimationCurve and Gradient: keyed curves evaluated by Hermite splines, gradients by linear blends.
+// Stand-in for UnityEngine.AnimationCurve and Gradient: keyed curves (added keys get smooth tangents) and gradient keys.
 using System;
 using System.Collections.Generic;
 
@@ -54,21 +54,6 @@ namespace UnityEngine
             list[k] = key;
         }
 
-        public float Evaluate(float time)
-        {
-            if (list.Count == 0) return 0f;
-            if (time <= list[0].time) return list[0].value;
-            if (time >= list[list.Count - 1].time) return list[list.Count - 1].value;
-            int i = 1;
-            while (list[i].time < time) i++;
-            var k0 = list[i - 1]; var k1 = list[i];
-            float dt = k1.time - k0.time;
-            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;
-            float s = (time - k0.time) / dt, s2 = s * s, s3 = s2 * s;
-            return (2f * s3 - 3f * s2 + 1f) * k0.value + (s3 - 2f * s2 + s) * k0.outTangent * dt
-                 + (-2f * s3 + 3f * s2) * k1.value + (s3 - s2) * k1.inTangent * dt;
-        }
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
@@ -101,7 +86,6 @@ namespace UnityEngine
 
         public GradientColorKey[] colorKeys => (GradientColorKey[])colors.Clone();
 
-        // At most eight keys of each kind, as in Unity.
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             if (colorKeys == null || alphaKeys == null || colorKeys.Length > 8 || alphaKeys.Length > 8)
@@ -110,30 +94,6 @@ namespace UnityEngine
             alphas = (GradientAlphaKey[])alphaKeys.Clone();
             Array.Sort(colors, (a, b) => a.time.CompareTo(b.time));
             Array.Sort(alphas, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (colors.Length > 0)
-            {
-                int i = 0;
-                while (i < colors.Length && colors[i].time < time) i++;
-                if (i == 0) c = colors[0].color;
-                else if (i == colors.Length) c = colors[i - 1].color;
-                else { var a = colors[i - 1]; var b = colors[i]; c = Color.Lerp(a.color, b.color, (time - a.time) / (b.time - a.time)); }
-            }
-            float alpha = 1f;
-            if (alphas.Length > 0)
-            {
-                int i = 0;
-                while (i < alphas.Length && alphas[i].time < time) i++;
-                if (i == 0) alpha = alphas[0].alpha;
-                else if (i == alphas.Length) alpha = alphas[i - 1].alpha;
-                else { var a = alphas[i - 1]; var b = alphas[i]; alpha = Mathf.Lerp(a.alpha, b.alpha, (time - a.time) / (b.time - a.time)); }
-            }
-            c.a = alpha;
-            return c;
         }
     }
 }

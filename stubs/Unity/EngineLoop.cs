@@ -12,7 +12,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; } = 1f / 60f;
         public static int frameCount { get; internal set; }
     }
 
@@ -20,14 +20,6 @@ namespace UnityEngine
     public static partial class EngineLoop
     {
         static readonly List<(Object obj, float at)> pendingDestroys = new List<(Object, float)>();
-        static float carry;
-
-        public static void Advance(float seconds)
-        {
-            carry += seconds;
-            float dt = Time.fixedDeltaTime;
-            while (carry >= dt - 1e-5f) { carry -= dt; Frame(); }
-        }
 
         public static void Frame()
         {

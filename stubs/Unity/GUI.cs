@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum EventType { Repaint = 7 }
     public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
     public enum FontStyle { Normal = 0, Bold = 1 }
 
@@ -40,7 +40,6 @@ namespace UnityEngine
             public Rect Position;
             public Rect TexCoords;
             public Color Color;
-            public GUIStyle Style;
             public override string ToString() => Text != null ? $"{Kind} \"{Text}\" at {Position} colour {Color}" : $"{Kind} {Texture?.name} {TexCoords} at {Position} colour {Color}";
         }
 
@@ -56,7 +55,7 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style)
         {
             Check();
-            Drawn.Add(new DrawRecord { Kind = "Label", Text = text, Position = position, Color = color, Style = style });
+            Drawn.Add(new DrawRecord { Kind = "Label", Text = text, Position = position, Color = color });
         }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
         {

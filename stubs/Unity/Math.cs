@@ -71,7 +71,7 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
         }
 
-        // Rotates about z, then x, then y (Unity's order).
+        // Rotates about z, then x, then y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

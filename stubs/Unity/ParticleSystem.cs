@@ -5,16 +5,16 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, Mesh = 4 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2 }
+    public enum ParticleSystemRenderSpace { View = 0, Local = 2 }
     public enum ParticleSystemVertexStream { Position = 0, Color = 3, UV = 4, Custom1XYZW = 28 }
-    public enum ParticleSystemCustomData { Custom1 = 0, Custom2 = 1 }
-    public enum ParticleSystemCustomDataMode { Disabled = 0, Vector = 1, Color = 2 }
-    public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
+    public enum ParticleSystemCustomData { Custom1 = 0 }
+    public enum ParticleSystemCustomDataMode { Disabled = 0, Vector = 1 }
+    public enum ParticleSystemAnimationMode { Grid = 0 }
+    public enum ParticleSystemAnimationType { WholeSheet = 0 }
     public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
@@ -25,7 +25,7 @@ namespace UnityEngine
         // Settings the module handles point at; Instantiate deep-copies them with the component.
         internal sealed partial class Settings
         {
-            public float duration = 5f, simulationSpeed = 1f, gravityModifier;
+            public float duration = 5f, simulationSpeed = 1f;
             public bool loop = true, playOnAwake = true, startSize3D, startRotation3D;
             public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f;
             public MinMaxCurve startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;

@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public partial struct LayerMask
     {
-        // Unity's built-in layers; other names get the free user layers (8 and up) in the order they are first asked for.
+        // Built-in layers; other names get the free user layers (8 and up) in the order they are first asked for.
         static readonly string[] names = new string[32];
         static LayerMask()
         {
@@ -40,7 +40,7 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
         static int WorldLayer => LayerMask.NameToLayer("World");
 
@@ -90,8 +90,8 @@ namespace UnityEngine
 
     public sealed partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
         public override Bounds bounds
         {
             get
@@ -109,7 +109,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         // 0 is x, 1 is y, 2 is z.
-        public int direction { get; set; } = 1;
+        public int direction { get; } = 1;
         public override Bounds bounds
         {
             get
@@ -129,8 +129,6 @@ namespace UnityEngine
     {
         public Vector3 velocity { get; set; }
         public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         // The position is the object's own.
         public Vector3 position { get => transform.position; set => transform.position = value; }
     }

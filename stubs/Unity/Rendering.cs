@@ -19,7 +19,7 @@ namespace UnityEngine
 
     public static partial class QualitySettings
     {
-        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Gamma;
+        public static ColorSpace activeColorSpace { get; } = ColorSpace.Gamma;
     }
 
     public sealed partial class Shader : Object
@@ -87,7 +87,7 @@ namespace UnityEngine
         public float weight0, weight1, weight2, weight3;
     }
 
-    // Storage; after UploadMeshData(true) the CPU copy is gone and changes log an error, as in Unity.
+    // Storage; after UploadMeshData(true) the CPU copy is gone and changes log an error.
     public sealed partial class Mesh : Object
     {
         Vector3[] verts = Array.Empty<Vector3>(), norms = Array.Empty<Vector3>();
@@ -128,7 +128,7 @@ namespace UnityEngine
             if (Writable()) uvs[channel] = list.ToArray();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        // One submesh. Indices must be whole triangles, inside the vertex array and, for 16-bit meshes, below 65536; otherwise Unity logs an error and keeps the old ones.
+        // One submesh. Indices must be whole triangles, inside the vertex array and, for 16-bit meshes, below 65536; otherwise it logs an error and keeps the old ones.
         public void SetTriangles(int[] triangles, int submesh)
         {
             if (!Writable()) return;
@@ -200,13 +200,13 @@ namespace UnityEngine
         static Camera mainCamera;
         // The host sets the main camera; a destroyed one reads as null.
         public static Camera main { get => mainCamera ? mainCamera : null; set => mainCamera = value; }
-        public float farClipPlane { get; set; } = 1000f;
+        public float farClipPlane { get; } = 1000f;
     }
 
     public static partial class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public sealed partial class GameObject
@@ -255,7 +255,7 @@ namespace UnityEngine
     // The stand-in bundle is a text file listing asset paths, one a line.
     public sealed partial class AssetBundle : Object
     {
-        // A bundle file loads once per run, as Unity refuses a second copy of a loaded bundle.
+        // A bundle file loads once per run; a second load of a loaded bundle is refused.
         static readonly HashSet<string> open = new HashSet<string>();
         readonly HashSet<string> assets = new HashSet<string>();
         readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
@@ -282,7 +282,3 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine
-{
-    public sealed partial class Light : Behaviour { }
-}

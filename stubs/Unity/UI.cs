@@ -13,7 +13,7 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; } = new Vector2(0.5f, 0.5f);
 
         public Vector2 offsetMin
         {

@@ -53,7 +53,6 @@ public class ItemDrop : MonoBehaviour
             None,
             OneHandedWeapon,
             TwoHandedWeapon,
-            Shield,
         }
 
         public class SharedData
