@@ -144,6 +144,7 @@ namespace SlayerMod.Tests
             Assert.True(Universe);
             Assert.Equal(SlayerContent.SuperOffer(SuperSlot.skillDef), Special.skillDef);
             Assert.Equal(SuperSlot.stock, Special.stock);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<VfxInstance>(), v => v.name.Contains("sly_409_aura"));
 
             Game.Wait(1f);
             _hits.Clear();
