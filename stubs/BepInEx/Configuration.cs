@@ -59,17 +59,11 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue };
-            entry.Load(_read.TryGetValue(section + "/" + key, out var text) ? Parse(text, defaultValue) : defaultValue);
+            entry.Load(_read.TryGetValue(section + "/" + key, out var text) ? (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text) : defaultValue);
             _entries.Add(entry);
             entry.File = this;
             Save();
             return entry;
-        }
-
-        static T Parse<T>(string text, T fallback)
-        {
-            try { return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
-            catch (Exception) { return fallback; }
         }
 
         static string Format(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);

@@ -21,7 +21,7 @@ namespace RoR2.ContentManagement
     public class ContentPackLoadArgs
     {
         public float progress { get; private set; }
-        public void ReportProgress(float progress) => this.progress = Mathf.Clamp01(progress);
+        public void ReportProgress(float progress) => this.progress = progress;
     }
 
     public class LoadStaticContentAsyncArgs : ContentPackLoadArgs { }

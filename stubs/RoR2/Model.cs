@@ -126,10 +126,9 @@ namespace RoR2
             {
                 var centre = transform.TransformPoint(capsule.center);
                 shapeRadius = capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
-                var axis = capsule.direction == 0 ? transform.right : capsule.direction == 2 ? transform.forward : transform.up;
                 float half = Mathf.Max(0f, capsule.height * Mathf.Abs(scale.y) * 0.5f - shapeRadius);
-                start = centre - axis * half;
-                end = centre + axis * half;
+                start = centre - transform.up * half;
+                end = centre + transform.up * half;
                 return;
             }
             var sphere = GetComponent<SphereCollider>();

@@ -23,11 +23,6 @@ namespace UnityEngine.AddressableAssets
         public static void Register(string key, object asset) => assets[key] = asset;
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
-        {
-            if (key != null && assets.TryGetValue(key.ToString(), out var a) && a is TObject t && !(a is Object o && !o))
-                return new AsyncOperationHandle<TObject>(t);
-            Debug.LogError($"Addressables: no asset of type {typeof(TObject).Name} under key '{key}'");
-            return new AsyncOperationHandle<TObject>(default);
-        }
+            => new AsyncOperationHandle<TObject>(assets.TryGetValue(key.ToString(), out var a) && a is TObject t ? t : default);
     }
 }

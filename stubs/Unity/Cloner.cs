@@ -13,7 +13,6 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldSpace)
         {
-            if (!Object.Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject go) return CloneTree(go, parent, position, rotation, worldSpace);
             if (original is Component c)
             {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AnimationCurve and Gradient: keyed curves (added keys get smooth tangents) and gradient keys.
+// Stand-in for UnityEngine.AnimationCurve and Gradient: curve keys and gradient keys, kept as given.
 using System;
 using System.Collections.Generic;
 
@@ -14,9 +14,7 @@ namespace UnityEngine
     [Serializable]
     public partial class AnimationCurve
     {
-        // Keys added with AddKey get smooth tangents: the slope between their neighbours (one-sided at the ends).
         List<Keyframe> list = new List<Keyframe>();
-        List<bool> smooth = new List<bool>();
 
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
@@ -24,34 +22,15 @@ namespace UnityEngine
         public Keyframe[] keys
         {
             get => list.ToArray();
-            set
-            {
-                list = new List<Keyframe>(value ?? Array.Empty<Keyframe>());
-                list.Sort((a, b) => a.time.CompareTo(b.time));
-                smooth = new List<bool>(new bool[list.Count]);
-            }
+            set => list = new List<Keyframe>(value ?? Array.Empty<Keyframe>());
         }
         public int length => list.Count;
         public Keyframe this[int index] => list[index];
 
         public int AddKey(float time, float value)
         {
-            int i = 0;
-            while (i < list.Count && list[i].time < time) i++;
-            if (i < list.Count && list[i].time == time) return -1;
-            list.Insert(i, new Keyframe(time, value));
-            smooth.Insert(i, true);
-            for (int k = Math.Max(0, i - 1); k <= Math.Min(list.Count - 1, i + 1); k++) if (smooth[k]) SmoothTangent(k);
-            return i;
-        }
-
-        void SmoothTangent(int k)
-        {
-            int a = Math.Max(0, k - 1), b = Math.Min(list.Count - 1, k + 1);
-            float slope = a == b ? 0f : (list[b].value - list[a].value) / (list[b].time - list[a].time);
-            var key = list[k];
-            key.inTangent = key.outTangent = slope;
-            list[k] = key;
+            list.Add(new Keyframe(time, value));
+            return list.Count - 1;
         }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
@@ -88,12 +67,8 @@ namespace UnityEngine
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            if (colorKeys == null || alphaKeys == null || colorKeys.Length > 8 || alphaKeys.Length > 8)
-                throw new ArgumentException("Gradients take 1 to 8 colour keys and 1 to 8 alpha keys.");
             colors = (GradientColorKey[])colorKeys.Clone();
             alphas = (GradientAlphaKey[])alphaKeys.Clone();
-            Array.Sort(colors, (a, b) => a.time.CompareTo(b.time));
-            Array.Sort(alphas, (a, b) => a.time.CompareTo(b.time));
         }
     }
 }

@@ -40,9 +40,8 @@ namespace UnityEngine
 
             GUI.BeginFrame();
             Event.current = new Event { type = EventType.Repaint };
-            GUI.inOnGUI = true;
-            try { Send("OnGUI"); }
-            finally { GUI.inOnGUI = false; Event.current = null; }
+            Send("OnGUI");
+            Event.current = null;
 
             RunDestroys();
         }

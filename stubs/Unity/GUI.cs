@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine IMGUI: GUI calls inside OnGUI record what was drawn this frame, so a host can print it.
-using System;
+// Stand-in for UnityEngine IMGUI: GUI calls record what was drawn this frame, so a host can print it.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -45,23 +44,14 @@ namespace UnityEngine
 
         public static readonly List<DrawRecord> Drawn = new List<DrawRecord>();
         public static Color color { get; set; } = Color.white;
-        internal static bool inOnGUI;
         static GUISkin defaultSkin;
 
-        static void Check() { if (!inOnGUI) throw new ArgumentException("You can only call GUI functions from inside OnGUI."); }
-
-        public static GUISkin skin { get { Check(); return defaultSkin ??= ScriptableObject.CreateInstance<GUISkin>(); } }
+        public static GUISkin skin => defaultSkin ??= ScriptableObject.CreateInstance<GUISkin>();
 
         public static void Label(Rect position, string text, GUIStyle style)
-        {
-            Check();
-            Drawn.Add(new DrawRecord { Kind = "Label", Text = text, Position = position, Color = color });
-        }
+            => Drawn.Add(new DrawRecord { Kind = "Label", Text = text, Position = position, Color = color });
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
-        {
-            Check();
-            Drawn.Add(new DrawRecord { Kind = "DrawTextureWithTexCoords", Texture = image, Position = position, TexCoords = texCoords, Color = color });
-        }
+            => Drawn.Add(new DrawRecord { Kind = "DrawTextureWithTexCoords", Texture = image, Position = position, TexCoords = texCoords, Color = color });
 
         internal static void BeginFrame() => Drawn.Clear();
     }

@@ -178,7 +178,7 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
             public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => s.emitterVelocityMode; set => s.emitterVelocityMode = value; }
-            public int maxParticles { get => s.maxParticles; set => s.maxParticles = Math.Max(0, value); }
+            public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
         }
 
         public partial struct EmissionModule
@@ -198,7 +198,7 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public float angle { get => s.angle; set => s.angle = value; }
             public float radius { get => s.radius; set => s.radius = value; }
-            public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = Mathf.Clamp01(value); }
+            public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = value; }
             public Vector3 position { get => s.shapePosition; set => s.shapePosition = value; }
             public Vector3 rotation { get => s.shapeRotation; set => s.shapeRotation = value; }
             public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
@@ -277,9 +277,9 @@ namespace UnityEngine
             public bool enabled { get => s.sheetEnabled; set => s.sheetEnabled = value; }
             public ParticleSystemAnimationMode mode { get => s.sheetMode; set => s.sheetMode = value; }
             public ParticleSystemAnimationType animation { get => s.sheetAnimation; set => s.sheetAnimation = value; }
-            public int numTilesX { get => s.numTilesX; set => s.numTilesX = Math.Max(1, value); }
-            public int numTilesY { get => s.numTilesY; set => s.numTilesY = Math.Max(1, value); }
-            public int cycleCount { get => s.cycleCount; set => s.cycleCount = Math.Max(1, value); }
+            public int numTilesX { get => s.numTilesX; set => s.numTilesX = value; }
+            public int numTilesY { get => s.numTilesY; set => s.numTilesY = value; }
+            public int cycleCount { get => s.cycleCount; set => s.cycleCount = value; }
             public MinMaxCurve startFrame { get => s.startFrame; set => s.startFrame = value; }
             public MinMaxCurve frameOverTime { get => s.frameOverTime; set => s.frameOverTime = value; }
         }
@@ -290,7 +290,7 @@ namespace UnityEngine
             internal CustomDataModule(Settings s) { this.s = s; }
             public bool enabled { get => s.customEnabled; set => s.customEnabled = value; }
             public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => s.customModes[(int)stream] = mode;
-            public void SetVectorComponentCount(ParticleSystemCustomData stream, int count) => s.customCounts[(int)stream] = Mathf.Clamp(count, 0, 4);
+            public void SetVectorComponentCount(ParticleSystemCustomData stream, int count) => s.customCounts[(int)stream] = count;
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve) => s.customVectors[(int)stream * 4 + component] = curve;
         }
 

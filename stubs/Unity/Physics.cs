@@ -7,12 +7,8 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        // Built-in layers; other names get the free user layers (8 and up) in the order they are first asked for.
+        // Names get the user layers (8 and up) in the order they are first asked for.
         static readonly string[] names = new string[32];
-        static LayerMask()
-        {
-            names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI";
-        }
 
         int mask;
         public static implicit operator int(LayerMask m) => m.mask;
@@ -24,7 +20,6 @@ namespace UnityEngine
             {
                 int i = Array.IndexOf(names, layerName);
                 if (i >= 0) return i;
-                if (string.IsNullOrEmpty(layerName)) return -1;
                 for (i = 8; i < 32; i++) if (names[i] == null) { names[i] = layerName; return i; }
                 return -1;
             }
@@ -108,17 +103,16 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        // 0 is x, 1 is y, 2 is z.
+        // 1 is y: capsules here stand along their y axis.
         public int direction { get; } = 1;
         public override Bounds bounds
         {
             get
             {
                 var s = transform.lossyScale;
-                float scaleAlong = Mathf.Abs(direction == 0 ? s.x : direction == 2 ? s.z : s.y);
-                float r = radius * (direction == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)) : direction == 2 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)) : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)));
-                float half = Mathf.Max(height * scaleAlong * 0.5f - r, 0f);
-                var axis = direction == 0 ? transform.right : direction == 2 ? transform.forward : transform.up;
+                float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
+                float half = Mathf.Max(height * Mathf.Abs(s.y) * 0.5f - r, 0f);
+                var axis = transform.up;
                 var ext = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z)) * half + Vector3.one * r;
                 return new Bounds(transform.TransformPoint(center), ext * 2f);
             }

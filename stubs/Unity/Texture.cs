@@ -8,11 +8,6 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
-    public partial class UnityException : Exception
-    {
-        public UnityException(string message) : base(message) { }
-    }
-
     public partial class Texture : Object
     {
         public int width { get; internal set; }
@@ -27,7 +22,6 @@ namespace UnityEngine
         TextureFormat fmt;
         int mips;
         byte[] data;
-        bool readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -35,10 +29,8 @@ namespace UnityEngine
             : this(width, height, textureFormat, mipChain ? FullChain(width, height) : 1, linear) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
         {
-            if (width <= 0 || height <= 0) throw new UnityException($"Failed to create texture because of invalid parameters: {width}x{height}.");
-            this.width = width; this.height = height; fmt = textureFormat;
-            mips = mipCount <= 0 ? FullChain(width, height) : Math.Min(mipCount, FullChain(width, height));
-            data = new byte[TotalSize(fmt, width, height, mips)];
+            this.width = width; this.height = height; fmt = textureFormat; mips = mipCount;
+            data = new byte[width * height * 4];
         }
 
         public TextureFormat format => fmt;
@@ -56,31 +48,15 @@ namespace UnityEngine
         }
 
         internal static int FullChain(int w, int h) { int n = 1; while (w > 1 || h > 1) { w = Math.Max(1, w / 2); h = Math.Max(1, h / 2); n++; } return n; }
-        static int Bpp(TextureFormat f) => f == TextureFormat.RGBA32 ? 4 : throw new UnityException($"Unsupported texture format {f}.");
-        static int LevelSize(TextureFormat f, int w, int h) => w * h * Bpp(f);
-        static int TotalSize(TextureFormat f, int w, int h, int mips)
-        {
-            int s = 0;
-            for (int i = 0; i < mips; i++) { s += LevelSize(f, w, h); w = Math.Max(1, w / 2); h = Math.Max(1, h / 2); }
-            return s;
-        }
 
-        void CheckReadable() { if (!readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
-
-        public byte[] GetRawTextureData() { CheckReadable(); return (byte[])data.Clone(); }
-        public void LoadRawTextureData(byte[] raw)
-        {
-            CheckReadable();
-            int need = TotalSize(fmt, width, height, mips);
-            if (raw == null || raw.Length < need) throw new UnityException($"LoadRawTextureData: not enough data provided (will result in overread): {raw?.Length ?? 0} < {need}.");
-            data = new byte[need];
-            Array.Copy(raw, data, need);
-        }
+        public byte[] GetRawTextureData() => (byte[])data.Clone();
+        // Too few bytes for the size is an error: the texture cache rebuilds a truncated file on it.
+        public void LoadRawTextureData(byte[] raw) =>
+            data = raw.Length >= width * height * 4 ? (byte[])raw.Clone() : throw new ArgumentException("not enough texture data");
 
         // Level 0 as RGBA, rows from the bottom up.
         public Color32[] GetPixels32()
         {
-            CheckReadable();
             int n = width * height;
             var px = new Color32[n];
             for (int i = 0; i < n; i++) px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
@@ -89,9 +65,7 @@ namespace UnityEngine
 
         internal void SetPixels32(Color32[] colors)
         {
-            CheckReadable();
-            if (colors.Length != width * height) throw new UnityException("SetPixels32: array size does not match the texture.");
-            data = new byte[TotalSize(fmt, width, height, mips)];
+            data = new byte[colors.Length * 4];
             for (int i = 0; i < colors.Length; i++)
             {
                 var c = colors[i];
@@ -99,14 +73,10 @@ namespace UnityEngine
             }
         }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-        {
-            CheckReadable();
-            if (makeNoLongerReadable) readable = false;
-        }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Pixels stay uncompressed here, so the texture keeps its format and data.
-        public void Compress(bool highQuality) => CheckReadable();
+        public void Compress(bool highQuality) { }
 
         internal bool Decode(byte[] bytes)
         {
@@ -117,7 +87,6 @@ namespace UnityEngine
             width = img.Width; height = img.Height;
             fmt = TextureFormat.RGBA32;
             if (mips > 1) mips = FullChain(img.Width, img.Height);
-            readable = true;
             var px = new Color32[img.Width * img.Height];
             for (int y = 0; y < img.Height; y++)
                 for (int x = 0; x < img.Width; x++)

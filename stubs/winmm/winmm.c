@@ -64,7 +64,6 @@ static void *play(void *arg) {
 int waveOutOpen(void **device, uint32_t id, const void *format, void *callback, void *instance, uint32_t flags) {
     (void)id; (void)format; (void)callback; (void)instance; (void)flags;
     Device *d = calloc(1, sizeof *d);
-    if (!d) return 7; // MMSYSERR_NOMEM
     const char *path = getenv("SLAYER_WAVE_OUT");
     if (path && *path) d->out = fopen(path, "ab");
     pthread_mutex_init(&d->lock, NULL);
@@ -74,7 +73,7 @@ int waveOutOpen(void **device, uint32_t id, const void *format, void *callback, 
     pthread_cond_init(&d->wake, &attr);
     pthread_condattr_destroy(&attr);
     d->running = 1;
-    if (pthread_create(&d->thread, NULL, play, d) != 0) { if (d->out) fclose(d->out); free(d); return 1; }
+    pthread_create(&d->thread, NULL, play, d);
     *device = d;
     return 0;
 }
@@ -88,7 +87,6 @@ int waveOutWrite(void *device, void *header, int size) {
     (void)size;
     Device *d = device;
     pthread_mutex_lock(&d->lock);
-    if (d->count == QUEUE) { pthread_mutex_unlock(&d->lock); return 7; }
     double t = now();
     d->end = (d->end > t ? d->end : t) + HDR_LENGTH(header) / BYTES_PER_SECOND;
     int slot = (d->head + d->count) % QUEUE;

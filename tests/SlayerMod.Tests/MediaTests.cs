@@ -232,14 +232,8 @@ public class MediaTests : HostTest, IDisposable
             SlayerVfx.PlayAreaRing(new Vector3(0f, 0f, 13f), Vector3.up, 2f);
             Assert.DoesNotContain(Object.FindObjectsOfType<VfxInstance>(), v => v.transform.position == new Vector3(0f, 0f, 13f));
         }
-        finally
-        {
-            // The shipped effects back, from a copy (a bundle file opens once per run).
-            var copy = Dir();
-            foreach (var file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories).Where(f => f.Contains("/vfx/") || f.EndsWith("ginga.png")))
-                File.Copy(file, Path.Combine(Dir(copy + Path.GetDirectoryName(file)[Data.Length..]), Path.GetFileName(file)));
-            SlayerVfx.Load(Path.Combine(copy, "vfx"), holder.transform);
-        }
+        // The shipped effects back.
+        finally { SlayerVfx.Load(Path.Combine(Data, "vfx"), holder.transform); }
         Assert.NotNull(SlayerVfx.NewJet(holder.transform, Vector4.one));
     }
 

@@ -266,6 +266,12 @@ namespace SlayerMod.Tests
                 File.Copy(Path.Combine(textures, "burst_anim05.png"), png, true);
                 Assert.Equal((8, 4), Size(TextureCache.Load(png, false, false)));
                 Assert.NotEqual(old, File.GetLastWriteTimeUtc(cached));
+
+                // A truncated cache is rebuilt from the picture.
+                var bytes = File.ReadAllBytes(cached);
+                File.WriteAllBytes(cached, bytes[..^8]);
+                Assert.Equal((8, 4), Size(TextureCache.Load(png, false, false)));
+                Assert.Equal(bytes.Length, new FileInfo(cached).Length);
             }
             finally
             {
