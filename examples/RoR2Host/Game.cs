@@ -177,6 +177,7 @@ namespace RoR2Host
                 if (body.master) Object.Destroy(body.master.gameObject);
                 Object.Destroy(body.gameObject);
             }
+            foreach (var block in Object.FindObjectsOfType<BoxCollider>()) Object.Destroy(block.gameObject);
             Held.Clear();
             Slayer = null;
             EngineLoop.Frame();
@@ -224,6 +225,15 @@ namespace RoR2Host
             Slayer.characterMotor.Motor.SetPosition(position);
             foreach (var handler in Slayer.GetComponents<ITeleportHandler>()) handler.OnTeleport(from, position);
             Report("teleport", $"Slayer from {from} to {position}");
+        }
+
+        /// <summary>A solid block of the stage (a wall, a ceiling), given by its centre and size.</summary>
+        public void Block(Vector3 centre, Vector3 size)
+        {
+            var block = new GameObject("block") { layer = LayerIndex.world.intVal };
+            block.transform.position = centre;
+            block.AddComponent<BoxCollider>().size = size;
+            Report("world", $"block at {centre}, size {size}");
         }
 
         /// <summary>One frame: the player's input, the fade, the engine loop, then what changed.</summary>

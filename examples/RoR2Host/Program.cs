@@ -32,6 +32,7 @@ while ((line = input.ReadLine()) != null)
         case "hurt": game.Hurt(F(words[1])); break;
         case "item": game.Give(words[1], words.Length > 2 ? int.Parse(words[2]) : 1); break;
         case "teleport": game.Teleport(new Vector3(F(words[1]), F(words[2]), F(words[3]))); break;
+        case "block": game.Block(new Vector3(F(words[1]), F(words[2]), F(words[3])), new Vector3(F(words[4]), F(words[5]), F(words[6]))); break;
         case "status": game.Status(); break;
         case "reset": game.Reset(); break;
         case "quit": Application.Quit(); return;

@@ -215,7 +215,8 @@ namespace RoR2
             if (!running) { _running = null; idleSeconds += dt; }
             if (!skillDef || _cooldownBlocked) return;
             if (stock >= maxStock) { rechargeStopwatch = 0f; return; }
-            if (skillDef.beginSkillCooldownOnSkillEnd && running) return;
+            // Waits while the machine runs a state of the skill's own kind, whoever started it.
+            if (skillDef.beginSkillCooldownOnSkillEnd && machine && machine.state?.GetType() == skillDef.activationState.stateType) return;
             rechargeStopwatch += dt;
             float interval = CalculateFinalRechargeInterval();
             while (skillDef.rechargeStock > 0 && stock < maxStock && rechargeStopwatch >= interval)

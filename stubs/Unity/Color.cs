@@ -58,6 +58,7 @@ namespace UnityEngine
 
         public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
         public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }

@@ -318,6 +318,23 @@ namespace SlayerMod.Tests
         }
 
         [Fact]
+        public void ABodyThrownIntoAWallUnderUniverseIsPinnedHitOnceAndStunned()
+        {
+            Game.Block(new Vector3(0f, 4f, 24f), new Vector3(30f, 8f, 2f));   // its face at z 23
+            var boss = Pile(true, ("boss", 0, 14, 5000)).Single();
+            var wall = On(boss).Skip(1).Single();                  // 0.4 s into the flight
+            Assert.Equal(4f * Dmg, wall.damageDealt, 2);
+            Assert.Equal(23f, wall.damageInfo.position.z, 2);
+            var stun = Assert.IsType<EntityStates.StunState>(boss.GetComponent<EntityStateMachine>().state);
+            Assert.Equal(1.5f, stun.stunDuration);
+            var pinned = boss.transform.position;
+            Assert.Equal(23f - 2.5f, pinned.z, 0);
+            Game.Wait(1f);
+            Assert.Equal(pinned, boss.transform.position);
+            Assert.Equal(2, On(boss).Length);
+        }
+
+        [Fact]
         public void EachPilebunkerHitLengthensItsLunge()
         {
             Pile(false);
