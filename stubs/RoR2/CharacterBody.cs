@@ -38,11 +38,11 @@ namespace RoR2
         public float baseMaxShield;
         public float baseMoveSpeed, levelMoveSpeed;
         public float baseAcceleration = 80f;
-        public float baseJumpPower, levelJumpPower;
+        public float baseJumpPower;
         public int baseJumpCount = 1;
         public float baseDamage, levelDamage;
         public float baseAttackSpeed = 1f, levelAttackSpeed;
-        public float baseCrit, levelCrit;
+        public float baseCrit;
         public float baseArmor, levelArmor;
         public float sprintingSpeedMultiplier = 1.45f;
 
@@ -140,11 +140,11 @@ namespace RoR2
             regen = baseRegen + levelRegen * levels;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (_sprinting ? sprintingSpeedMultiplier : 1f);
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * levels;
+            jumpPower = baseJumpPower;
             maxJumpCount = baseJumpCount;
             damage = baseDamage + levelDamage * levels;
             attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
-            crit = baseCrit + levelCrit * levels;
+            crit = baseCrit;
             // Skill slots start over from the items: a Lysate Cell gives the special 0.67 of its cooldown and a charge per cell.
             var skills = skillLocator;
             int cells = inventory ? inventory.GetItemCountEffective(DLC1Content.Items.EquipmentMagazineVoid) : 0;

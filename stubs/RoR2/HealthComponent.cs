@@ -190,12 +190,11 @@ namespace RoR2
     public class SetStateOnHurt : MonoBehaviour
     {
         public EntityStateMachine targetStateMachine;
-        public bool canBeStunned = true;
 
         public void SetStun(float duration)
         {
             var health = GetComponent<HealthComponent>();
-            if (!canBeStunned || !targetStateMachine || duration <= 0f || (health && !health.alive)) return;
+            if (!targetStateMachine || duration <= 0f || (health && !health.alive)) return;
             targetStateMachine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Stun);
         }
     }

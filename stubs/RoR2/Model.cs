@@ -67,7 +67,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
-        public int currentSkinIndex { get; private set; } = -1;
 
         /// <summary>
         /// Puts the skin's materials on this model's renderers and makes its renderer list the model's; the
@@ -76,7 +75,6 @@ namespace RoR2
         public void ApplySkin(int skinIndex)
         {
             if (skinIndex < 0 || skinIndex >= skins.Length) return;
-            currentSkinIndex = skinIndex;
             var skin = skins[skinIndex];
             var infos = (CharacterModel.RendererInfo[])skin.skinDefParams.rendererInfos.Clone();
             for (int i = 0; i < infos.Length; i++)

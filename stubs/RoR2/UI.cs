@@ -40,13 +40,11 @@ namespace RoR2.UI
         public float hoverFontSize = 16f;
 
         readonly List<(RectTransform strip, GenericSkill slot)> _strips = new();
-        public SurvivorDef currentSurvivorDef { get; private set; }
 
         public void SelectSurvivor(SurvivorDef survivorDef)
         {
             foreach (var (strip, _) in _strips) if (strip) Destroy(strip.gameObject);
             _strips.Clear();
-            currentSurvivorDef = survivorDef;
             if (!survivorDef || !survivorDef.bodyPrefab) return;
             foreach (var slot in survivorDef.bodyPrefab.GetComponents<GenericSkill>())
             {
@@ -94,17 +92,6 @@ namespace RoR2.UI
 
         public class OverrideRequest : IDisposable
         {
-            public readonly CharacterBody body;
-            public readonly GameObject crosshairPrefab;
-            public readonly OverridePriority priority;
-
-            internal OverrideRequest(CharacterBody body, GameObject crosshairPrefab, OverridePriority priority)
-            {
-                this.body = body;
-                this.crosshairPrefab = crosshairPrefab;
-                this.priority = priority;
-            }
-
             public void Dispose() => requests.Remove(this);
         }
 
@@ -112,7 +99,7 @@ namespace RoR2.UI
 
         public static OverrideRequest RequestOverrideForBody(CharacterBody body, GameObject crosshairPrefab, OverridePriority priority)
         {
-            var request = new OverrideRequest(body, crosshairPrefab, priority);
+            var request = new OverrideRequest();
             requests.Add(request);
             return request;
         }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; } = 1f / 60f;
-        public static int frameCount { get; internal set; }
     }
 
     // The host's handle on time: every frame is one fixed step (FixedUpdate, Update, LateUpdate, OnGUI, then deferred destroys).
@@ -24,7 +23,6 @@ namespace UnityEngine
         public static void Frame()
         {
             float dt = Time.fixedDeltaTime;
-            Time.frameCount++;
             Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt;
             Time.unscaledTime += dt;

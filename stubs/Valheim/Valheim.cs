@@ -25,16 +25,14 @@ public class HitData
         public float m_damage;
         public float m_blunt;
         public float m_slash;
-        public float m_pierce;
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce;
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash;
 
         public void Modify(float multiplier)
         {
             m_damage *= multiplier;
             m_blunt *= multiplier;
             m_slash *= multiplier;
-            m_pierce *= multiplier;
         }
     }
 

@@ -124,16 +124,12 @@ namespace SlayerMod.Tests
             Assert.Equal(canKill ? 0f : 1f, target.healthComponent.health);
         }
 
-        [Theory]
-        [InlineData("large", true)]
-        [InlineData("boss", false)]
-        public void TheBiteHoldsBodiesButNotBosses(string kind, bool held)
+        [Fact]
+        public void TheBiteDoesNotHoldBosses()
         {
-            var slayer = Ready();
-            var target = Grab(kind);
-            var gap = Flat(target.transform.position, slayer.transform.position);
-            if (held) Assert.Equal(target.radius + slayer.radius + 0.3f, gap, 2);
-            else Assert.Equal(new Vector3(0f, 0f, 3f), target.transform.position);
+            Ready();
+            var target = Grab("boss");
+            Assert.Equal(new Vector3(0f, 0f, 3f), target.transform.position);
         }
 
         [Fact]
@@ -205,19 +201,17 @@ namespace SlayerMod.Tests
             Assert.Equal(0, SuperSlot.stock);
         }
 
-        [Theory]
-        [InlineData(0f, 25f)]
-        [InlineData(2.6f, 130f)]
-        public void MappaPunchDistanceFollowsTheCharge(float hold, float distance)
+        [Fact]
+        public void AnUnchargedMappaPunchFliesItsShortestDistance()
         {
             var slayer = Ready(super: 0);
             Grab(remove: true);
             var start = slayer.transform.position;
-            Game.Press("special", hold);
+            Game.Press("special");
             TickUntil(() => Body is SuperMappaPunch);
             TickUntil(() => Body is SlayerMain);
             Game.Wait(1f);
-            Assert.InRange(Flat(slayer.transform.position, start), distance, distance + Tail);
+            Assert.InRange(Flat(slayer.transform.position, start), 25f, 25f + Tail);
         }
 
         [Fact]

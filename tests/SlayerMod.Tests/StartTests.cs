@@ -180,31 +180,33 @@ namespace SlayerMod.Tests
         {
             var path = Path.GetTempFileName();
             File.WriteAllText(path, """{ "a": { "n": 2.6, "pct": 40, "on": true, "name": "Sly", "steps": [ { "x": 1 }, { "x": 7 } ] } }""");
-            var warnings = new List<string>();
-            Application.LogCallback log = (message, _, type) => { if (type == LogType.Warning) warnings.Add(message); };
-            Application.logMessageReceived += log;
+            // Debug.LogWarning writes "[Warning] " lines to the console.
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            string[] Warnings() => log.ToString().Split(Environment.NewLine).Where(l => l.StartsWith("[Warning] ")).ToArray();
+            System.Console.SetOut(log);
             try
             {
                 var file = new BalanceFile(path, "Test");
                 Assert.Equal((2.6f, 7f, 3, 0.4f, true, "Sly"),
                     (file.Number("a.n", 0f), file.Number("a.steps[1].x", 0f), file.Count("a.n", 0), file.Percent("a.pct", 0f), file.Flag("a.on", false), file.Text("a.name")));
-                Assert.Empty(warnings);
+                Assert.Empty(Warnings());
 
                 // A missing number warns once and keeps its first fallback; a missing flag warns each time; a missing text is its path.
                 Assert.Equal((0.25f, 0.25f, 5f), (file.Percent("a.steps[2].x", 0.25f), file.Percent("a.steps[2].x", 0.9f), file.Number("b", 5f)));
                 Assert.Equal((false, false, "a.title"), (file.Flag("a.off", false), file.Flag("a.off", false), file.Text("a.title")));
                 Assert.Equal(new[] { "a.steps[2].x, using 25", "b, using 5", "a.off, using False", "a.off, using False", "a.title" },
-                    warnings.Select(w => w[(w.LastIndexOf(" at ") + 4)..]));
+                    Warnings().Select(w => w[(w.LastIndexOf(" at ") + 4)..]));
 
                 // A file that can't be read gives every fallback.
-                warnings.Clear();
+                log.GetStringBuilder().Clear();
                 var missing = new BalanceFile(path + ".gone", "Test");
                 Assert.Equal(3f, missing.Number("a.n", 3f));
-                Assert.Equal(2, warnings.Count);
+                Assert.Equal(2, Warnings().Length);
             }
             finally
             {
-                Application.logMessageReceived -= log;
+                System.Console.SetOut(console);
                 File.Delete(path);
             }
         }
