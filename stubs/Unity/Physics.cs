@@ -82,13 +82,8 @@ namespace UnityEngine
                 exit = Math.Min(exit, t2);
                 if (enter > exit) return false;
             }
-            var normal = -d;
-            if (face >= 0)
-            {
-                var n = new float[3];
-                n[face] = d[face] > 0f ? -1f : 1f;
-                normal = new Vector3(n[0], n[1], n[2]);
-            }
+            var normal = face < 0 ? -d
+                : (face == 0 ? Vector3.right : face == 1 ? Vector3.up : Vector3.forward) * (d[face] > 0f ? -1f : 1f);
             var point = Vector3.Min(Vector3.Max(from + d * enter, block.min), block.max);
             hit = new RaycastHit { point = point, normal = normal, distance = enter };
             return true;
