@@ -13,8 +13,8 @@ namespace Slayer
         [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetDamage), new[] { typeof(int), typeof(float) })]
         private static class DamagePatch
         {
-            // Scales the damage returned by GetDamage for Slayer weapons while a local player
-            // exists; it runs on every GetDamage call, so the change lands wherever damage is
+            // Scales the damage returned by GetDamage for the Slayer weapon the local player
+            // wields; it runs on every GetDamage call, so the change lands wherever damage is
             // read.
             private static void Postfix(ItemDrop.ItemData __instance, ref HitData.DamageTypes __result)
             {
@@ -22,7 +22,7 @@ namespace Slayer
                     return;
 
                 Player localPlayer = Player.m_localPlayer;
-                if (localPlayer == null)
+                if (localPlayer == null || localPlayer.GetCurrentWeapon() != __instance)
                     return;
 
                 // Check if weapon is a Slayer weapon

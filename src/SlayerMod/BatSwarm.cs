@@ -244,6 +244,7 @@ namespace SlayerMod
             foreach (var side in new[] { 1f, -1f })
             {
                 var start = vertices.Count;
+                var first = triangles.Count;
 
                 foreach (var out_ in outline)
                 {
@@ -268,6 +269,16 @@ namespace SlayerMod
                     var from = start + i * 2;
                     var to = start + (i + 1) % outline.Length * 2;   // the last edge wraps back to the first point
                     triangles.AddRange(new[] { from, to, from + 1,   to, to + 1, from + 1 });
+                }
+
+                // Mirroring turns the winding round, so the other wing's triangles are turned
+                // back to face outwards.
+                if (side < 0f)
+                {
+                    for (var i = first; i < triangles.Count; i += 3)
+                    {
+                        (triangles[i + 1], triangles[i + 2]) = (triangles[i + 2], triangles[i + 1]);
+                    }
                 }
             }
 

@@ -33,6 +33,7 @@ namespace SlayerMod
         private LayoutElement _layout;
         private float _fontSize;
         private float _panelRight;
+        private float _width;
         private string _laidOut;
         private bool _split;
 
@@ -86,12 +87,17 @@ namespace SlayerMod
             _laidOut = _text.text;
 
             // Joining first restores the base font size, so the height test measures the unshrunk
-            // text.
+            // text. While split, the rect may still hold the widened column until the layout
+            // rebuilds, so the width is read only while joined.
             if (_split)
             {
                 Join();
             }
-            if (string.IsNullOrEmpty(_laidOut) || _text.GetPreferredValues(_laidOut, _text.rectTransform.rect.width, 0f).y <= MaxHeight)
+            else
+            {
+                _width = _text.rectTransform.rect.width;
+            }
+            if (string.IsNullOrEmpty(_laidOut) || _text.GetPreferredValues(_laidOut, _width, 0f).y <= MaxHeight)
             {
                 return;
             }
@@ -101,7 +107,7 @@ namespace SlayerMod
         private void Split()
         {
             _split = true;
-            float column = _text.rectTransform.rect.width + Widen;
+            float column = _width + Widen;
             // Example: a 300-wide text gives a 430 column and halves of 201.
             float half = (column - Gap) / 2f;
             float firstHeight = 0f;

@@ -193,8 +193,8 @@ namespace SlayerMod
         private static void Close()
         {
             // This is cleared first so the mix loop stops submitting before the device is reset
-            // and closed.
-            _running = false;
+            // and closed; the lock waits out a submission already under way.
+            lock (Voices) _running = false;
             if (_device != IntPtr.Zero)
             {
                 waveOutReset(_device);
@@ -243,10 +243,10 @@ namespace SlayerMod
                     // Cleared so this buffer is skipped until the device marks it done again.
                     System.Runtime.InteropServices.Marshal.WriteInt32(header, FlagsOffset,
                         System.Runtime.InteropServices.Marshal.ReadInt32(header, FlagsOffset) & ~WhdrDone);
-                    if (_running)
+                    lock (Voices)
                     {
                         // After Close the handle is gone, so nothing more is submitted.
-                        waveOutWrite(_device, header, HeaderSize);
+                        if (_running) waveOutWrite(_device, header, HeaderSize);
                     }
                     wrote = true;
                 }

@@ -150,7 +150,8 @@ public class VfxInstance : MonoBehaviour
     {
         foreach (ParticleSystem system in _systems)
         {
-            if (!Draws(system, textures)) continue;
+            // A child system destroyed with its parent above compares as null.
+            if (!system || !Draws(system, textures)) continue;
             // Destroyed at once so the rescan below no longer finds it; a deferred Destroy would
             // leave it listed until the frame ends.
             DestroyImmediate(system.gameObject);
@@ -176,6 +177,7 @@ public class VfxInstance : MonoBehaviour
     {
         foreach (ParticleSystem system in _systems)
         {
+            if (!system) continue;
             ParticleSystem.ColorOverLifetimeModule colour = system.colorOverLifetime;
             if (!colour.enabled) continue;
             if (colour.color.gradient == null ||
@@ -190,7 +192,13 @@ public class VfxInstance : MonoBehaviour
         foreach (ParticleSystem system in _systems)
         {
             // The inverse of Drop: with no names given, every system goes.
-            if (Draws(system, textures)) continue;
+            if (!system || Draws(system, textures)) continue;
+            // Named systems below this one move up out of it first, so they are kept.
+            foreach (ParticleSystem kept in system.GetComponentsInChildren<ParticleSystem>(true))
+            {
+                if (kept == system || !kept.transform.IsChildOf(system.transform) || !Draws(kept, textures)) continue;
+                kept.transform.SetParent(system.transform.parent, true);
+            }
             DestroyImmediate(system.gameObject);
         }
         Rescan();

@@ -84,12 +84,12 @@ namespace SlayerMod
         // ============================ Bat form =========================
         public void SetBatForm(bool on, bool instant = false)
         {
-            // An instant exit shows the rig again right away.
-            if (instant && !on)
+            // An instant swap hides or shows the rig right away.
+            if (instant)
             {
                 // This runs before the early return, so an instant exit restores scale even when
                 // the form was already off.
-                _root.localScale = Vector3.one;
+                _root.localScale = on ? Vector3.zero : Vector3.one;
             }
             if (on == _batForm)
             {
@@ -144,8 +144,10 @@ namespace SlayerMod
                 p.Renderers.Add(smr.gameObject);
             }
 
-            // Starting on idle means _locomotion is never null once LateUpdate runs.
+            // Starting on idle means _locomotion is never null once LateUpdate runs. There is no
+            // pose yet to blend from, so idle shows at once.
             SetLocomotion("idle", 1f, true);
+            _blend = 0f;
             ApplyPose(0f);
         }
 

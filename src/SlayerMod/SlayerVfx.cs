@@ -440,6 +440,7 @@ namespace SlayerMod
                 // emitted as the camera moves.
                 var motes = Object.Instantiate(_motes, camera.transform.position, Quaternion.identity);
                 var ps = motes.GetComponent<ParticleSystem>();
+                ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 var main = ps.main;
                 main.duration = look.MoteSeconds;
                 // Lifetimes run from 0.6 of MoteSeconds up to MoteSeconds, so 2 s gives 1.2 to 2
@@ -502,6 +503,9 @@ namespace SlayerMod
             }
             var starGo = Object.Instantiate(_stars, cam.transform.position, Quaternion.identity);
             var ps = starGo.GetComponent<ParticleSystem>();
+            // The copy plays on awake, and a playing system keeps its duration, so it is stopped
+            // first, as in NewJet.
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.duration = seconds;
             var emission = ps.emission;
@@ -731,6 +735,8 @@ namespace SlayerMod
                 // same frame. A deferred Destroy would still let the removed parts be copied.
                 foreach (var ps in _crack.GetComponentsInChildren<ParticleSystem>(true))
                 {
+                    // A child system already went with its parent.
+                    if (!ps) continue;
                     Object.DestroyImmediate(ps.gameObject);
                 }
                 Object.DestroyImmediate(_crack.GetComponent<EffectManagerHelper>());

@@ -599,7 +599,7 @@ namespace SlayerMod
                                 hit.point, hit.normal, EffectScale, 0.5f * SlayerPassive.Loudness, CrackScale);
 
             // Where the body stands against the surface.
-            _stuckAt = _body.transform.position + real.normalized * Mathf.Max(hit.distance - Skin - Contact, 0f);
+            _stuckAt = _body.transform.position + real.normalized * Mathf.Max(hit.distance - Contact, 0f);
             _stuckLeft = StuckSeconds;
             Hold();
 

@@ -139,7 +139,7 @@ namespace UnityEngine
             return s.loop || Time.time < EmitEnd + s.startLifetime.Largest;
         }
 
-        public MainModule main => new MainModule(s);
+        public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(s);
         public ShapeModule shape => new ShapeModule(s);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(s);
@@ -154,8 +154,10 @@ namespace UnityEngine
         public partial struct MainModule
         {
             readonly Settings s;
-            internal MainModule(Settings s) { this.s = s; }
-            public float duration { get => s.duration; set => s.duration = value; }
+            readonly ParticleSystem p;
+            internal MainModule(ParticleSystem p) { this.p = p; s = p.s; }
+            // As the engine does, a playing system keeps its duration.
+            public float duration { get => s.duration; set { if (!p.playing) s.duration = value; } }
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value; }

@@ -47,6 +47,7 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == null) p = null;

@@ -110,10 +110,12 @@ namespace Slayer.Tests
         }
 
         [Fact]
-        public void NoLocalPlayerOrDisabledLeavesDamage()
+        public void NoLocalPlayerOtherWeaponOrDisabledLeavesDamage()
         {
             var weapon = Loaded.LocalPlayer(100f).GetCurrentWeapon();
             Loaded.With("DamageEnabled", false, () => Assert.Equal(60f, weapon.GetDamage(1, 0f).GetTotalDamage(), 3));
+            // Another character's weapon of the same kind is not the local player's to boost.
+            Assert.Equal(60f, Loaded.Weapon().GetDamage(1, 0f).GetTotalDamage(), 3);
             Player.m_localPlayer = null;
             Assert.Equal(60f, weapon.GetDamage(1, 0f).GetTotalDamage(), 3);
         }

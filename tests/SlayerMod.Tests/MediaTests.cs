@@ -206,6 +206,29 @@ public class MediaTests : HostTest, IDisposable
         dropped.Drop("sly_233_attack01");
         Game.Tick();
         Assert.False(dropped);
+
+        // Systems nested one in another: a dropped system takes its children with it, and Keep moves the
+        // named ones out of a system it drops.
+        var chain = Chain("h6a", "h6b");
+        chain.Drop("h6a");
+        Assert.Empty(chain.GetComponentsInChildren<ParticleSystem>(true));
+        chain = Chain("h6a", "h6b", "h6c", "h6b");
+        chain.Keep("h6b");
+        Assert.Equal(["m_h6b", "m_h6b"], chain.GetComponentsInChildren<ParticleSystemRenderer>(true).Select(r => r.sharedMaterial.name));
+    }
+
+    static VfxInstance Chain(params string[] pictures)
+    {
+        var root = new GameObject("h6chain").transform;
+        var at = root;
+        foreach (var picture in pictures)
+        {
+            var system = new GameObject(picture).AddComponent<ParticleSystem>();
+            system.transform.SetParent(at, false);
+            system.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material((Shader)null) { name = "m_" + picture };
+            at = system.transform;
+        }
+        return root.gameObject.AddComponent<VfxInstance>();
     }
 
     [Fact]

@@ -328,7 +328,7 @@ namespace SlayerMod.Tests
             var stun = Assert.IsType<EntityStates.StunState>(boss.GetComponent<EntityStateMachine>().state);
             Assert.Equal(1.5f, stun.stunDuration);
             var pinned = boss.transform.position;
-            Assert.InRange(pinned.z, 20f, 23f - 2.5f);              // against the face, at the boss's radius
+            Assert.Equal(23f - 2.5f, pinned.z, 2);                 // against the face, at the boss's radius
             Game.Wait(1f);
             Assert.Equal(pinned, boss.transform.position);
             Assert.Equal(2, On(boss).Length);

@@ -281,6 +281,7 @@ namespace SlayerMod.Tests
             var target = Game.Enemy(kind, 0f, 10f);
             target.healthComponent.Networkhealth = 100f;
             var before = UnityEngine.Object.FindObjectsOfType<SkyFade>();
+            var starsBefore = UnityEngine.Object.FindObjectsOfType<ParticleSystem>();
             Game.Press("special", 0.3f);
             TickUntil(() => _hits.Count > 0);
             Assert.Equal(launch, target.characterMotor.velocity.y, 0);
@@ -288,6 +289,9 @@ namespace SlayerMod.Tests
             var sky = UnityEngine.Object.FindObjectsOfType<SkyFade>().Where(f => !f.DarkOnly).Except(before).ToArray();
             if (seconds == 0f) Assert.Empty(sky);
             else Assert.Equal((seconds, strength), (sky.Single().Seconds, sky.Single().Strength));
+            // The stars emit for the ranked seconds.
+            var stars = UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Except(starsBefore).Where(p => p.name.StartsWith("vfx_stars")).ToArray();
+            if (seconds > 0f) Assert.Equal(seconds, stars.Single().main.duration);
             Game.Wait(0.5f);
             Assert.Contains(Lines, l => l.Contains("drawn"));
         }

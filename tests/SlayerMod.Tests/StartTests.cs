@@ -79,6 +79,16 @@ namespace SlayerMod.Tests
             Assert.Contains(Lines, l => l.EndsWith("SkillStrip MercBodyPrimary: font 16, columns 278 and 365 high"));
             Assert.Contains(Lines, l => l.EndsWith("SkillStrip MercBodyUtility: font 16, one column 58 high"));
             Assert.Equal(5, Lines.Count(l => l.Contains("SkillStrip")));
+
+            // Where the game's layout sizes the text, its rect keeps the widened column until the layout rebuilds after
+            // LateUpdate: another too-tall description hovered straight after is still split from the base 300.
+            var layout = Object.FindObjectsOfType<UnityEngine.UI.LayoutElement>().Single(l => l.enabled);
+            var rect = (RectTransform)layout.transform;
+            rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
+            rect.sizeDelta = new Vector2(layout.preferredWidth, 0f);
+            layout.GetComponent<TMPro.TMP_Text>().text += " Again.";
+            EngineLoop.Frame();
+            Assert.Equal((true, 430f), (layout.enabled, layout.preferredWidth));
         }
 
         [Fact]
@@ -228,10 +238,14 @@ namespace SlayerMod.Tests
         public void TheRigPosesTheBonesFromThePoseAtTheClipsFrame()
         {
             var rig = Game.Spawn().modelLocator.modelTransform.GetComponent<SlayerRig>();
-            Game.Wait(2f);
             var clip = SlayerData.Clips["cs"];
             var shared = clip.PartPoses["sly_body"];
             int stride = SlayerData.Parts["sly_body"].BoneNames.Length * 10;
+            // From the start the bones stand in idle's first pose, not blended from nothing.
+            var bone = SlayerModel.FindBone(rig.gameObject, "sly_body." + SlayerData.Parts["sly_body"].BoneNames[1]);
+            var idle = SlayerData.Clips["idle"];
+            Assert.Equal(idle.PartPoses["sly_body"][idle.PoseAtFrame(0f) * stride + 17], bone.localScale.x);
+            Game.Wait(2f);
             var marked = (float[])shared.Clone();
             marked[3 * stride + 10] = 0.5f;  // pose 3, the second bone's x
             clip.PartPoses["sly_body"] = marked;
@@ -240,7 +254,7 @@ namespace SlayerMod.Tests
                 rig.PlayAction("cs", 0.01f);
                 rig.SetActionFrame(13f);
                 Game.Wait(0.1f);
-                Assert.Equal(0.5f, SlayerModel.FindBone(rig.gameObject, "sly_body." + SlayerData.Parts["sly_body"].BoneNames[1]).localPosition.x);
+                Assert.Equal(0.5f, bone.localPosition.x);
             }
             finally { clip.PartPoses["sly_body"] = shared; }
         }
