@@ -35,7 +35,7 @@ namespace Slayer
 
             // Initialize systems
             SlayerDamage.Initialize();
-            // These calls only log; the patches are already active through PatchAll.
+            // These calls only log, if anything; the patches are already active through PatchAll.
             SlayerPushback.Initialize();
             SlayerExperience.Initialize();
 

@@ -31,10 +31,10 @@ namespace Slayer
                     return;
                 }
 
-                float slayerLevel = localPlayer.GetSkillFactor(Slayer.SlayerType);
+                float skillFactor = localPlayer.GetSkillFactor(Slayer.SlayerType);
                 // Skill factor times the configured percent; e.g. factor 0.5 with 25 gives a
                 // multiplier of 1.125, and factor 0 leaves damage unchanged.
-                float damageMultiplier = 1f + (slayerLevel * SlayerConfig.DamageAmount.Value / 100f);
+                float damageMultiplier = 1f + (skillFactor * SlayerConfig.DamageAmount.Value / 100f);
                 __result.Modify(damageMultiplier);
             }
         }

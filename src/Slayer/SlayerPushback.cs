@@ -25,10 +25,10 @@ namespace Slayer
                 if (player != Player.m_localPlayer)
                     return;
 
-                float skillLevel = player.GetSkillFactor(Slayer.SlayerType);
+                float skillFactor = player.GetSkillFactor(Slayer.SlayerType);
                 // Skill factor times the configured amount, clamped to 0..1; e.g. factor 0.3 with
                 // 2 gives 0.6, and factor 0.5 or higher reaches full resistance.
-                float resistance = Mathf.Clamp01(skillLevel * SlayerConfig.PushbackResistanceAmount.Value);
+                float resistance = Mathf.Clamp01(skillFactor * SlayerConfig.PushbackResistanceAmount.Value);
 
                 // An attack takes priority over blocking; with neither, pushback is untouched.
                 if (player.InAttack())
@@ -38,7 +38,7 @@ namespace Slayer
                 else if (player.IsBlocking())
                 {
                     // Blocking gets half the resistance, e.g. 0.6 becomes 0.3.
-                    ApplyResistance(ref dir, ref pushForce, resistance * 0.5f); // Weaker resistance when blocking
+                    ApplyResistance(ref dir, ref pushForce, resistance * 0.5f);
                 }
             }
 

@@ -57,7 +57,6 @@ namespace Slayer
                 float bonus = skillFactor * SlayerConfig.StaggerDamageAmount.Value / 100f;
 
                 // Apply bonus
-                float originalDamage = damage;
                 damage = damage * (1f + bonus);
 
             }
