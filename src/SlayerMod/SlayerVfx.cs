@@ -78,10 +78,10 @@ namespace SlayerMod
             var bundle = AssetBundle.LoadFromFile(Path.Combine(dir, "slayer_shaders"));
             // A missing bundle leaves all three shaders null rather than throwing.
             _shader = bundle ? bundle.LoadAsset<Shader>("Assets/Shaders/StriveFX.shader") : null;
-            var bodyShader = bundle ? bundle.LoadAsset<Shader>("Assets/Shaders/SlayerBat.shader") : null;
-            if (bodyShader)
+            var batShader = bundle ? bundle.LoadAsset<Shader>("Assets/Shaders/SlayerBat.shader") : null;
+            if (batShader)
             {
-                BatMaterial = new Material(bodyShader) { name = "matSlayerBat" };
+                BatMaterial = new Material(batShader) { name = "matSlayerBat" };
             }
             var skyShader = bundle ? bundle.LoadAsset<Shader>("Assets/Shaders/SlayerSky.shader") : null;
             if (skyShader)
@@ -214,21 +214,21 @@ namespace SlayerMod
             {
                 return;
             }
-            var halves = new GameObject("vfxCrossed").transform;
-            halves.SetParent(at, false);
-            halves.localPosition = pivot;
+            var holder = new GameObject("vfxCrossed").transform;
+            holder.SetParent(at, false);
+            holder.localPosition = pivot;
             for (var i = 0; i < copies; i++)
             {
-                var half = new GameObject("copy").transform;
-                half.SetParent(halves, false);
-                half.localRotation = Quaternion.AngleAxis(i * 180f / copies, axis);
+                var copy = new GameObject("copy").transform;
+                copy.SetParent(holder, false);
+                copy.localRotation = Quaternion.AngleAxis(i * 180f / copies, axis);
                 // The offset moves the scaled centre onto the pivot: centre (0, 1, 0) at scale 2
                 // gives an offset of (0, -2, 0).
-                PlaySequence(half, scale, steps, -Vector3.Scale(centre, scale));
+                PlaySequence(copy, scale, steps, -Vector3.Scale(centre, scale));
             }
             // Everything under the holder, sequences included, is destroyed after CrossedLife (1.5
             // s), so steps must finish within that time.
-            Object.Destroy(halves.gameObject, CrossedLife);
+            Object.Destroy(holder.gameObject, CrossedLife);
         }
 
         public static void PlayWings(Transform at, float scale)
@@ -381,17 +381,16 @@ namespace SlayerMod
             data.SetVector(ParticleSystemCustomData.Custom1, 3, new ParticleSystem.MinMaxCurve(0f));
 
             var material = new Material(_shader) { name = "matSlayerVfx_jet" };
-            var m = material;
-            m.SetFloat("_Mode", 0f);
-            m.SetTexture("_MainTex", GetTexture(JetTexture, _dir));
-            m.SetVector("_Tint", tint);
-            m.SetVector("_Tile", new Vector4(1f, 1f));
-            m.SetFloat("_Brightness", 1f);
-            m.SetFloat("_DotPower", 1f);
-            m.SetFloat("_Cull", 0f);
+            material.SetFloat("_Mode", 0f);
+            material.SetTexture("_MainTex", GetTexture(JetTexture, _dir));
+            material.SetVector("_Tint", tint);
+            material.SetVector("_Tile", new Vector4(1f, 1f));
+            material.SetFloat("_Brightness", 1f);
+            material.SetFloat("_DotPower", 1f);
+            material.SetFloat("_Cull", 0f);
             // SrcAlpha with One is additive blending.
-            m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
-            m.SetFloat("_DstBlend", (float)BlendMode.One);
+            material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+            material.SetFloat("_DstBlend", (float)BlendMode.One);
 
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = material;
@@ -445,7 +444,7 @@ namespace SlayerMod
                 main.duration = look.MoteSeconds;
                 // Lifetimes run from 0.6 of MoteSeconds up to MoteSeconds, so 2 s gives 1.2 to 2
                 // s.
-                main.startLifetime = new ParticleSystem.MinMaxCurve(look.MoteSeconds * CounterSparkRatio, look.MoteSeconds);
+                main.startLifetime = new ParticleSystem.MinMaxCurve(look.MoteSeconds * 0.6f, look.MoteSeconds);
                 main.startSize = new ParticleSystem.MinMaxCurve(MoteMinSize * look.MoteSize, MoteMaxSize * look.MoteSize);
                 // The cap equals the burst count, so the single burst is never cut short.
                 main.maxParticles = look.Motes;
@@ -581,15 +580,14 @@ namespace SlayerMod
             data.SetVector(ParticleSystemCustomData.Custom1, 3, new ParticleSystem.MinMaxCurve(0f));
 
             var material = new Material(_shader) { name = "matSlayerVfx_" + name };
-            var m = material;
-            m.SetFloat("_Mode", 2f);
-            m.SetVector("_Tint", Vector4.one);
-            m.SetVector("_Color1", core);
-            m.SetVector("_Color2", edge);
-            m.SetVector("_Shape", shape);
-            m.SetFloat("_Cull", 0f);
-            m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
-            m.SetFloat("_DstBlend", (float)BlendMode.One);
+            material.SetFloat("_Mode", 2f);
+            material.SetVector("_Tint", Vector4.one);
+            material.SetVector("_Color1", core);
+            material.SetVector("_Color2", edge);
+            material.SetVector("_Shape", shape);
+            material.SetFloat("_Cull", 0f);
+            material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+            material.SetFloat("_DstBlend", (float)BlendMode.One);
 
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = material;
@@ -626,11 +624,11 @@ namespace SlayerMod
             // 13.5 and 30 units from the camera.
             shape.radiusThickness = 0.55f;
 
-            var go = ps.GetComponent<ParticleSystemRenderer>();
-            go.renderMode = ParticleSystemRenderMode.Mesh;
-            go.mesh = BuildStarMesh();
+            var r = ps.GetComponent<ParticleSystemRenderer>();
+            r.renderMode = ParticleSystemRenderMode.Mesh;
+            r.mesh = BuildStarMesh();
             // View alignment keeps each star mesh facing the camera.
-            go.alignment = ParticleSystemRenderSpace.View;
+            r.alignment = ParticleSystemRenderSpace.View;
             return ps.gameObject;
         }
 
@@ -646,7 +644,7 @@ namespace SlayerMod
             // count, lifetime, size and spread on each copy.
             main.duration = MoteLife;
             main.startSpeed = new ParticleSystem.MinMaxCurve(0.5f, 2.5f);
-            main.startLifetime = new ParticleSystem.MinMaxCurve(0.96f, 1.6f);
+            main.startLifetime = new ParticleSystem.MinMaxCurve(0.96f, MoteLife);
             main.startSize = new ParticleSystem.MinMaxCurve(MoteMinSize, MoteMaxSize);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.16f, 0.22f), new Color(0.62f, 0.25f, 1f));
             main.maxParticles = MoteCount;
@@ -753,7 +751,7 @@ namespace SlayerMod
             // Turns the template's up axis onto the surface normal.
             var go = Object.Instantiate(_crack, position, Quaternion.FromToRotation(Vector3.up, normal));
             go.transform.localScale = Vector3.one * scale;
-            Object.Destroy(go, 4f);
+            Object.Destroy(go, CrackLife);
         }
 
         /// <summary>
@@ -803,9 +801,9 @@ namespace SlayerMod
             // Each puff grows from 0.6 to 1.5 times its start size.
             size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.6f, 1f, 1.5f));
 
-            var colour = new Gradient();
+            var gradient = new Gradient();
             // Alpha drops to 85% at half life, then fades to zero.
-            colour.SetKeys(
+            gradient.SetKeys(
                 new[]
                 {
                     new GradientColorKey(color, 0f),
@@ -818,7 +816,7 @@ namespace SlayerMod
                     new GradientAlphaKey(0f, 1f),
                 });
             var c = ps.colorOverLifetime;
-            c.color = colour;
+            c.color = gradient;
 
             // Only Custom1 channel 1 is replaced; the other channels keep the source effect's
             // values.
@@ -865,7 +863,7 @@ namespace SlayerMod
             damp.enabled = true;
             // A limit of zero with dampening slows every puff after launch.
             damp.limit = new ParticleSystem.MinMaxCurve(0f);
-            damp.dampen = MoteMinSize;
+            damp.dampen = 0.06f;
 
             ps.Play(true);
             ps.gameObject.transform.root.gameObject.SetActive(true);
@@ -891,7 +889,7 @@ namespace SlayerMod
             var emission = ps.emission;
             // Puff count grows with the square of scale: scale 1 gives 16, scale 2 gives 64, and
             // scale 0.5 gives 4.
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 16f * scale * scale) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, MistPuffs * scale * scale) });
 
             var shape = ps.shape;
             shape.enabled = true;
@@ -985,13 +983,12 @@ namespace SlayerMod
             data.SetVector(ParticleSystemCustomData.Custom1, 3, new ParticleSystem.MinMaxCurve(0f));
 
             var material = new Material(_shader) { name = "matSlayerVfx_ring" };
-            var m = material;
-            m.SetFloat("_Mode", (float)OutlineMode);
+            material.SetFloat("_Mode", OutlineMode);
             // Tint values above 1 brighten the outline before additive blending.
-            m.SetVector("_Tint", new Vector4(1.6f, 0.25f, 5f, 1f));
-            m.SetFloat("_Cull", 0f);
-            m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
-            m.SetFloat("_DstBlend", (float)BlendMode.One);
+            material.SetVector("_Tint", new Vector4(1.6f, 0.25f, 5f, 1f));
+            material.SetFloat("_Cull", 0f);
+            material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+            material.SetFloat("_DstBlend", (float)BlendMode.One);
 
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = material;
@@ -1015,7 +1012,7 @@ namespace SlayerMod
 		static Mesh BuildRingMesh()
         {
             const int Steps = 72;
-            const float SecondThird = 0.94f;
+            const float InnerRadius = 0.94f;
             // One extra column repeats angle 0 at 2π, so the last quad needs no wrap-around index.
             var verts = new Vector3[(Steps + 1) * 3];
             // 72 steps × 2 layers × 2 triangles × 3 indices gives 864.
@@ -1024,7 +1021,7 @@ namespace SlayerMod
             {
                 var angle = i * Mathf.PI * 2f / Steps;
                 var outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                verts[i * 3] = outward * SecondThird;
+                verts[i * 3] = outward * InnerRadius;
                 verts[i * 3 + 1] = outward;
                 verts[i * 3 + 2] = outward + Vector3.up * 0.05f;
                 // The repeated column only supplies vertices. Stopping here keeps the index writes
@@ -1290,9 +1287,9 @@ namespace SlayerMod
             for (var i = 0; i < GradientKeys; i++)
             {
                 var t = i / (float)(GradientKeys - 1);
-                // t × 15 maps eight evenly spaced keys onto the 16 samples, so 15 must stay
-                // CurveSamples - 1. Key 3 sits at t = 3/7 and takes sample 6.
-                var c = color[Mathf.RoundToInt(t * 15f)];
+                // t × 15 maps eight evenly spaced keys onto the 16 samples. Key 3 sits at t = 3/7
+                // and takes sample 6.
+                var c = color[Mathf.RoundToInt(t * (CurveSamples - 1))];
                 keys[i] = new GradientColorKey(
                     ToGradientSpace(new Color(c.r * multiplier.r / peak, c.g * multiplier.g / peak, c.b * multiplier.b / peak)), t);
                 // Alpha is clamped to 0..1 and not divided by the peak.
@@ -1301,9 +1298,9 @@ namespace SlayerMod
             var colorGradient = new Gradient();
             colorGradient.SetKeys(keys, alphas);
 
-            var c2 = ps.colorOverLifetime;
-            c2.enabled = true;
-            c2.color = colorGradient;
+            var colorOverLife = ps.colorOverLifetime;
+            colorOverLife.enabled = true;
+            colorOverLife.color = colorGradient;
 
             var s = ps.sizeOverLifetime;
             s.enabled = true;
@@ -1351,14 +1348,14 @@ namespace SlayerMod
                 }
             }
 
-            var data2 = ps.customData;
-            data2.enabled = true;
-            data2.SetMode(ParticleSystemCustomData.Custom1, ParticleSystemCustomDataMode.Vector);
-            data2.SetVectorComponentCount(ParticleSystemCustomData.Custom1, 4);
+            var customData = ps.customData;
+            customData.enabled = true;
+            customData.SetMode(ParticleSystemCustomData.Custom1, ParticleSystemCustomDataMode.Vector);
+            customData.SetVectorComponentCount(ParticleSystemCustomData.Custom1, 4);
             // Each of the four Custom1 channels follows its own 16-sample curve from the file.
             for (var channel = 0; channel < 4; channel++)
             {
-                data2.SetVector(ParticleSystemCustomData.Custom1, channel,
+                customData.SetVector(ParticleSystemCustomData.Custom1, channel,
                     new ParticleSystem.MinMaxCurve(1f, Curve(data, channel)));
             }
 
@@ -1395,63 +1392,62 @@ namespace SlayerMod
         static Material NewMaterial(BinaryReader r, string texture, bool additive, bool twoSided, string dir)
         {
             var material = new Material(_shader) { name = "matSlayerVfx_" + texture };
-            var m = material;
             var mode = r.ReadInt32();
             // The file's mode is still read so the stream stays aligned, then replaced.
             if (DissolveTextures.Contains(texture))
             {
                 mode = DissolveMode;
             }
-            m.SetFloat("_Mode", mode);
+            material.SetFloat("_Mode", mode);
 
             var flow = r.ReadString();
             var mask = r.ReadString();
             if (texture.Length > 0)
             {
-                m.SetTexture("_MainTex", GetTexture(texture, dir));
+                material.SetTexture("_MainTex", GetTexture(texture, dir));
             }
             // The shader switches on _HasFlow and _HasMask. An empty name leaves the matching
             // texture unset.
-            m.SetFloat("_HasFlow", flow.Length > 0 ? 1f : 0f);
+            material.SetFloat("_HasFlow", flow.Length > 0 ? 1f : 0f);
             if (flow.Length > 0)
             {
-                m.SetTexture("_FlowTex", GetTexture(flow, dir));
+                material.SetTexture("_FlowTex", GetTexture(flow, dir));
             }
-            m.SetFloat("_HasMask", mask.Length > 0 ? 1f : 0f);
+            material.SetFloat("_HasMask", mask.Length > 0 ? 1f : 0f);
             if (mask.Length > 0)
             {
-                m.SetTexture("_MaskTex", GetTexture(mask, dir));
+                material.SetTexture("_MaskTex", GetTexture(mask, dir));
             }
-            m.SetFloat("_DotPower", r.ReadSingle());
-            m.SetVector("_UVSpeed", new Vector4(r.ReadSingle(), r.ReadSingle()));
-            m.SetVector("_Tile", new Vector4(r.ReadSingle(), r.ReadSingle()));
-            m.SetFloat("_Fade", r.ReadSingle());
-            m.SetFloat("_ZOffset", r.ReadSingle());
-            m.SetFloat("_Brightness", r.ReadSingle());
+            material.SetFloat("_DotPower", r.ReadSingle());
+            material.SetVector("_UVSpeed", new Vector4(r.ReadSingle(), r.ReadSingle()));
+            material.SetVector("_Tile", new Vector4(r.ReadSingle(), r.ReadSingle()));
+            material.SetFloat("_Fade", r.ReadSingle());
+            material.SetFloat("_ZOffset", r.ReadSingle());
+            material.SetFloat("_Brightness", r.ReadSingle());
 
             // These four floats have no use here and are read only so the next fields line up.
             for (var i = 0; i < 4; i++)
             {
                 r.ReadSingle();
             }
-            m.SetVector("_Shape", new Vector4(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+            material.SetVector("_Shape", new Vector4(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
 
             // Three colours are skipped the same way.
             for (var i = 0; i < 3; i++)
             {
                 ReadColor(r);
             }
-            m.SetVector("_Color1", ReadColor(r));
-            m.SetVector("_Color2", ReadColor(r));
-            m.SetVector("_GroundColor", ReadColor(r));
-            m.SetVector("_HeightChannel", ReadColor(r));
+            material.SetVector("_Color1", ReadColor(r));
+            material.SetVector("_Color2", ReadColor(r));
+            material.SetVector("_GroundColor", ReadColor(r));
+            material.SetVector("_HeightChannel", ReadColor(r));
 
             // Cull values follow Unity's CullMode. Outline draws with front faces culled,
             // two-sided with no culling, and the rest with back faces culled.
-            m.SetFloat("_Cull", mode == OutlineMode ? 1f : (twoSided ? 0f : 2f));
-            m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+            material.SetFloat("_Cull", mode == OutlineMode ? 1f : (twoSided ? 0f : 2f));
+            material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
             // Additive uses One; otherwise this is standard alpha blending.
-            m.SetFloat("_DstBlend", (float)(additive ? BlendMode.One : BlendMode.OneMinusSrcAlpha));
+            material.SetFloat("_DstBlend", (float)(additive ? BlendMode.One : BlendMode.OneMinusSrcAlpha));
             return material;
         }
 
@@ -1601,9 +1597,6 @@ namespace SlayerMod
         /// </summary>
         static Material _sky;
         const float SkyDiameter = 400f;
-        /// <summary>
-        /// Also sets the shortest mote lifetime as a fraction of MoteSeconds.
-        /// </summary>
         const float CounterSparkRatio = 0.6f;
         const float MoteLife = 1.6f;
         const float MoteRadius = 9f;

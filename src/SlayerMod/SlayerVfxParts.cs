@@ -21,13 +21,13 @@ namespace SlayerMod;
 public class UniverseHitLook
 {
     // Each number lives at `universe_buff.NAME` in Balance: how long the screen darkens, how hard, how long the motes hang around, how many, how big and how far they spread.
-    public float DarkSeconds => Balance.Number($"universe_buff.{_look}.darken_seconds", 1.6f);
-    public float DarkStrength => Balance.Percent($"universe_buff.{_look}.darken_strength_percent", 0.8f);
-    public float MoteSeconds => Balance.Number($"universe_buff.{_look}.mote_seconds", 1.6f);
-    public int Motes => Balance.Count($"universe_buff.{_look}.mote_count", 260);
-    public float MoteSize => Balance.Number($"universe_buff.{_look}.mote_size_multiplier", 1f);
-    public float MoteSpread => Balance.Number($"universe_buff.{_look}.mote_spread_metres", 9f);
-    public float SparkSize => Balance.Number($"universe_buff.{_look}.spark_size", 0.6f);
+    public float DarkSeconds => Balance.Number($"universe_buff.{_section}.darken_seconds", 1.6f);
+    public float DarkStrength => Balance.Percent($"universe_buff.{_section}.darken_strength_percent", 0.8f);
+    public float MoteSeconds => Balance.Number($"universe_buff.{_section}.mote_seconds", 1.6f);
+    public int Motes => Balance.Count($"universe_buff.{_section}.mote_count", 260);
+    public float MoteSize => Balance.Number($"universe_buff.{_section}.mote_size_multiplier", 1f);
+    public float MoteSpread => Balance.Number($"universe_buff.{_section}.mote_spread_metres", 9f);
+    public float SparkSize => Balance.Number($"universe_buff.{_section}.spark_size", 0.6f);
 
     // The hit for the ground Attack.
     public static readonly UniverseHitLook Attack = new("hit_effect");
@@ -36,8 +36,8 @@ public class UniverseHitLook
     // The Super's own.
     public static readonly UniverseHitLook Super = new("hit_effect_super");
 
-    private readonly string _look;
-    private UniverseHitLook(string look) => _look = look;
+    private readonly string _section;
+    private UniverseHitLook(string section) => _section = section;
 }
 
 // Darkens the sky for a while, fading in and out, then removes itself.
