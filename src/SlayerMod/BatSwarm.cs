@@ -246,21 +246,21 @@ namespace SlayerMod
                 var start = vertices.Count;
                 var first = triangles.Count;
 
-                foreach (var out_ in outline)
+                foreach (var point in outline)
                 {
                     // Thicker at the root than at the tip.
-                    var depth = Mathf.Lerp(0.02f, 0.004f, out_.x / WingSpan);
-                    vertices.Add(new Vector3(out_.x * side, depth, out_.y));
-                    vertices.Add(new Vector3(out_.x * side, -depth, out_.y));
+                    var depth = Mathf.Lerp(0.02f, 0.004f, point.x / WingSpan);
+                    vertices.Add(new Vector3(point.x * side, depth, point.y));
+                    vertices.Add(new Vector3(point.x * side, -depth, point.y));
                 }
 
                 // Top and bottom faces, fanned from the first outline point.
                 for (var i = 1; i < outline.Length - 1; i++)
                 {
-                    var base_ = start + i * 2;
-                    var here = base_ + 1;
+                    var top = start + i * 2;
+                    var bottom = top + 1;
 
-                    triangles.AddRange(new[] { start, base_, base_ + 2,    start + 1, here + 2, here });
+                    triangles.AddRange(new[] { start, top, top + 2,    start + 1, bottom + 2, bottom });
                 }
 
                 // The edge all the way round.
@@ -285,14 +285,14 @@ namespace SlayerMod
             var colours = new Color32[vertices.Count];
             for (var i = 0; i < colours.Length; i++)
             {
-                var near = Mathf.Abs(vertices[i].x);
+                var distance = Mathf.Abs(vertices[i].x);
 
                 // The first ten vertices are the body and stay fur, so adding body vertices means
                 // changing the 10. Wing shades go by distance from the middle: the tip at 0.31 is
                 // WingTip, points from 0.175 to 0.21 are WingMiddle, and the rest are WingInner.
                 colours[i] = i < 10                        ? Fur
-                           : near > 0.25f                  ? WingTip
-                           : near > 0.14f                  ? WingMiddle
+                           : distance > 0.25f              ? WingTip
+                           : distance > 0.14f              ? WingMiddle
                            :                                 WingInner;
             }
 

@@ -85,10 +85,10 @@ namespace SlayerMod {
         public Material SkinFor(Material current, string palette) {
             var prefix = _materialPrefix + "_";
             if (!current || !current.name.StartsWith(prefix)) return null;
-            var viewAndColour = current.name.Substring(prefix.Length);
+            var textureName = current.name.Substring(prefix.Length);
             // Keeps the texture name up to its last underscore. matSlayer_albedo_01 with palette
             // 04 gives albedo_04. Without an underscore, only the palette is left.
-            return Skin(viewAndColour.Substring(0, viewAndColour.LastIndexOf('_') + 1) + palette);
+            return Skin(textureName.Substring(0, textureName.LastIndexOf('_') + 1) + palette);
         }
 
         private Material Outline() {
@@ -116,7 +116,6 @@ namespace SlayerMod {
             if (Meshes.TryGetValue(key, out var cached)) return cached;
             // 32-bit indices let a section address more than 65535 vertices.
             var mesh = new Mesh { name = key, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
-            cached = mesh;
             var vertices = part.Positions;
             if (outline) {
                 vertices = new Vector3[vertices.Length];
@@ -170,11 +169,11 @@ namespace SlayerMod {
                     bones[i] = bone;
                 }
                 for (var i = 0; i < part.Sections.Count; i++) {
-                    var view = part.Sections[i].material;
+                    var materialName = part.Sections[i].material;
                     // Any material name containing "decal" is a decal and never reaches the
                     // palette callback.
-                    var decal = view.Contains("decal");
-                    var albedo = decal ? null : _paletteTexture(view);
+                    var decal = materialName.Contains("decal");
+                    var albedo = decal ? null : _paletteTexture(materialName);
                     if (!decal && albedo == null) continue;
                     AddRenderer(model, rigRoot, part, i, false, bones, decal ? Decal() : Skin(albedo + palette), rendererInfos);
                     // Decals get no outline.

@@ -140,17 +140,14 @@ public class Pilebunker : DandyFollowUp {
     // non-Universe: a huge push scaled down in ModifyHits; under Universe
     // the launch speeds are set there directly
     protected override float PushAway => Universe ? 1f : KillPush;
-    protected override PhysForceFlags ForceFlags => Universe ? (PhysForceFlags)4 : default(PhysForceFlags);
+    protected override PhysForceFlags ForceFlags => Universe ? PhysForceFlags.massIsOne : default(PhysForceFlags);
     protected override Vector3 Force => Vector3.zero;
     protected override DamageTypeCombo DamageType => new DamageTypeCombo(RoR2.DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
     protected override string HitEffect => "cmn_hit_sp";
     protected override float HitEffectScale => 0.55f;
     protected override int MaxHitEffects => 1;
     protected override string HitSound => "SE_BTL_CMN_Hit_Grap_XL";
-    /// <summary>
-    /// Shares SurvivorPush, so changing the survivor push also changes the hit stop.
-    /// </summary>
-    protected override float HitStop => SurvivorPush;
+    protected override float HitStop => 0.18f;
 
     protected override (string Name, int Pose, float Scale, bool Follow)[] Effects => new[] { ("sly_stone_burst", 1, 1.3f, true) };
 
@@ -184,21 +181,21 @@ public class Pilebunker : DandyFollowUp {
         var dir = FlatAim() + Vector3.up * Lift;
         for (int i = 0; i < hits.Count; i++) {
             var h = hits[i];
-            var horizontal = h.hurtBox ? h.hurtBox.healthComponent : null;
+            var health = h.hurtBox ? h.hurtBox.healthComponent : null;
             // A predicted kill means combined health at or under this hit's damage times the
             // bonus. No health component means no kill.
-            bool kill = horizontal && horizontal.combinedHealth <= HitDamage
-                * Risc.Bonus (horizontal.body);
+            bool kill = health && health.combinedHealth <= HitDamage
+                * Risc.Bonus (health.body);
             if (!Universe)
                 h.pushDirection = kill ? dir : dir * SurvivorPush;
             else if (kill) {
                 // a killing blow carries KillPush over the victim's mass (100 when unknown)
-                var motor = horizontal.GetComponent<IPhysMotor>();
+                var motor = health.GetComponent<IPhysMotor>();
                 // A 200-mass victim gets 50 per unit of dir. Zero, negative or missing mass is
                 // taken as 100.
                 h.pushDirection = dir * (KillPush / (motor != null && motor.mass > 0f ? motor.mass : 100f));
             } else {
-                var body = horizontal ? horizontal.body : null;
+                var body = health ? health.body : null;
                 bool boss = body && (body.isBoss || body.isChampion);
                 bool large = body && body.hullClassification != HullClassification.Human;
                 // Survivors launch at a fixed speed along the normalised dir: 20 for a boss or

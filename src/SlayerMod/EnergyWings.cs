@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace SlayerMod
@@ -67,7 +68,7 @@ namespace SlayerMod
 
             // Span follows swell all the way down, but height and chord never shrink below 0.2.
             transform.localScale = new Vector3(swell,
-                Mathf.Max(swell, FoldAway), Mathf.Max(swell, FoldAway));
+                Mathf.Max(swell, 0.2f), Mathf.Max(swell, 0.2f));
 
             // Four times as bright at Age 0, falling linearly to normal by 0.35 s: 2.5 at 0.175 s.
             var boost = 1f + 3f * Mathf.Clamp01(1f - Age / Flash);
@@ -102,8 +103,8 @@ namespace SlayerMod
                 {
                     // Each grid cell reads the pixel under its centre: with a 300-pixel-wide cell,
                     // x 0 reads column left + 1.
-                    var row = bottom + (int)((y + 0.5f) * height / (float)CellsY);
-                    var column = left + (int)((x + 0.5f) * width / (float)CellsX);
+                    var row = bottom + (int)((y + 0.5f) * height / CellsY);
+                    var column = left + (int)((x + 0.5f) * width / CellsX);
                     // Alpha over 128 counts as solid.
                     solid[x, y] = pixels[row * texture.width + column].a > 128;
                 }
@@ -125,28 +126,28 @@ namespace SlayerMod
                 return new((left + u * width / CellsX) / sheetWidth,
                             (bottom + v * height / CellsY) / sheetHeight);
             }
-            Vector3 Point(float p, float v, float face, float side)
+            Vector3 Point(float u, float v, float face, float side)
             {
                 var t = v / CellsY;
                 // Rows run along the span: at the last row t is 1, so the tip sits 1.7 out and
                 // 0.55 up. Columns run along the chord, from 0.45 of it ahead of the root to 0.55
                 // behind. The whole wing is then tilted 12 degrees.
-                return pitch * new Vector3(side * t * Span, Bend * t * t + face * Thickness / 2, (RootAt - p / CellsX) * chord);
+                return pitch * new Vector3(side * t * Span, Bend * t * t + face * Thickness / 2, (RootAt - u / CellsX) * chord);
             }
-            void Quad(Vector3 na, Vector3 nb, Vector3 nc, Vector3 nd,
-                      Vector2 ca, Vector2 cb, Vector2 cc, Vector2 cd)
+            void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d,
+                      Vector2 uvA, Vector2 uvB, Vector2 uvC, Vector2 uvD)
             {
                 var i = vertices.Count;
-                vertices.AddRange(new[] { na, nb, nc, nd });
-                foreach (var uv in new[] { ca, cb, cc, cd })
+                vertices.AddRange(new[] { a, b, c, d });
+                foreach (var uv in new[] { uvA, uvB, uvC, uvD })
                     uvs.Add(new Vector4(uv.x, uv.y, 0f, 1f));
                 // Two triangles per quad, a-b-c and a-c-d, so the corners must be given in order
                 // round the quad.
                 triangles.AddRange(new[] { i, i + 1, i + 2,    i, i + 2, i + 3 });
             }
-            bool Solid(int ex, int ey)
+            bool Solid(int x, int y)
             {
-                return ex >= 0 && ey >= 0 && ex < CellsX && ey < CellsY && solid[ex, ey];
+                return x >= 0 && y >= 0 && x < CellsX && y < CellsY && solid[x, y];
             }
 
 
@@ -199,20 +200,12 @@ namespace SlayerMod
             };
             mesh.SetVertices(vertices);
             mesh.SetUVs(0, uvs);
-            mesh.SetUVs(1, Enumerable(vertices.Count, new Vector2(1f, 0f)));
-            mesh.SetColors(Enumerable(vertices.Count, Color.white));
+            mesh.SetUVs(1, Enumerable.Repeat(new Vector2(1f, 0f), vertices.Count).ToList());
+            mesh.SetColors(Enumerable.Repeat(Color.white, vertices.Count).ToList());
             mesh.SetTriangles(triangles, 0);
             mesh.RecalculateBounds();
             mesh.UploadMeshData(true);
             return mesh;
-        }
-
-
-        private static List<T> Enumerable<T>(int count, T value)
-        {
-            var list = new List<T>(count);
-            for (int i = 0; i < count; i++) list.Add(value);
-            return list;
         }
     }
 }

@@ -82,8 +82,8 @@ namespace SlayerMod
       if(_swung || Frame < ClipInfo.FrameOfPose(SwingPose)) return;
       _swung = true;
 
-      if(Rig) SlayerVfx.PlayCrossed(Rig.Root, SwingPivot, SwingCentre, SwingScale, Vector3.up, SwingPose,
-        new[] { ("sly_406_bake01", SwingPose), ("sly_406_bake02", SwingPose), ("sly_406_bake03", SwingPose), ("sly_406_bake04", 0) });
+      if(Rig) SlayerVfx.PlayCrossed(Rig.Root, SwingPivot, SwingCentre, SwingScale, Vector3.up, 3,
+        new[] { ("sly_406_bake01", 3), ("sly_406_bake02", 3), ("sly_406_bake03", 3), ("sly_406_bake04", 0) });
     }
   }
 
@@ -115,7 +115,7 @@ namespace SlayerMod
     protected override string HitBoxGroup => "Sweep";
     protected override float MaxHitboxPitch => 0;
     protected override string Voice => "vsly205";
-    protected override (int First, int Last) LungePoses => (1, 8);
+    protected override (int First, int Last) LungePoses => (1, LastLungePose);
     protected override float LungeSpeed => Balance.Number("utility.follow_ups[2].lunge_speed", 7.5f);
     protected override float MomentumKept => 0.3f;
     protected override float CarryAfterLunge => 0.2f;
@@ -191,9 +191,9 @@ namespace SlayerMod
     static float DropRate => Balance.Percent("utility.follow_ups[3].damage_bonus_percent_per_metre", 0.0444f);
     static float JumpSpeed => Balance.Number("utility.follow_ups[3].jump_speed", 23);
     /// <summary>
-    /// Defaults to the value of MaxAirTime, which is 2.5 of pull speed per metre of distance.
+    /// Defaults to 2.5 of pull speed per metre of distance.
     /// </summary>
-    static float PullPerMetre => Balance.Number("utility.follow_ups[3].pull_per_metre_of_distance", MaxAirTime);
+    static float PullPerMetre => Balance.Number("utility.follow_ups[3].pull_per_metre_of_distance", 2.5f);
     static float MaxPull => Balance.Number("utility.follow_ups[3].max_pull_speed", 60);
     static float LargePull => Balance.Number("utility.follow_ups[3].large_pull_multiplier", 0.7f);
     protected override float DropSoftCap => Balance.Number("utility.follow_ups[3].damage_soft_cap_metres", 20);
@@ -207,7 +207,7 @@ namespace SlayerMod
     protected override string HitBoxGroup => "Huge";
     protected override float MaxHitboxPitch => 0;
     protected override string Voice => "vsly207";
-    protected override (int First, int Last) LungePoses => (3, AirPose);
+    protected override (int First, int Last) LungePoses => (JumpPose, AirPose);
     protected override float LungeSpeed => 1.3f;
     protected override Vector3 Force => Vector3.zero;
     protected override float PushAway => 1;
@@ -291,7 +291,7 @@ namespace SlayerMod
           // The ring is laid on ground found within 4 m below a point 1 m above the user. With no
           // ground there, no ring plays. Its radius follows the widened hitbox.
           if(Physics.Raycast(origin, Vector3.down, out var ground, 4, LayerIndex.world.mask))
-            SlayerVfx.PlayAreaRing(ground.point, ground.normal, SlayerContent.HammerRadius * 1.08f + DropReach(height));
+            SlayerVfx.PlayAreaRing(ground.point, ground.normal, SlayerContent.HammerRadius * SlayerContent.ModelScale + DropReach(height));
         }
       }
       base.FixedUpdate();
@@ -307,8 +307,7 @@ namespace SlayerMod
       for(int i = 0; i < hits.Count; i++)
       {
         var info = hits[i];
-        bool bodyGiven = info.hurtBox && info.hurtBox.healthComponent;
-        var target = bodyGiven ? info.hurtBox.healthComponent.body : null;
+        var target = info.hurtBox && info.hurtBox.healthComponent ? info.hurtBox.healthComponent.body : null;
         // Hits without a body keep their original push.
         if(!target) continue;
         bool large = target.isBoss || target.hullClassification != HullClassification.Human;
@@ -384,14 +383,14 @@ namespace SlayerMod
     CharacterBody Closest(List<HurtBox> hits)
     {
       CharacterBody closest = null;
-      float distance = float.MaxValue;
+      float closestSqr = float.MaxValue;
       foreach(var hit in hits)
       {
         var body = hit && hit.healthComponent ? hit.healthComponent.body : null;
         if(!body) continue;
         // Squared distance is enough for comparing. On a tie, the first body found is kept.
-        float range = (body.corePosition - characterBody.corePosition).sqrMagnitude;
-        if(range < distance) { distance = range; closest = body; }
+        float sqrDistance = (body.corePosition - characterBody.corePosition).sqrMagnitude;
+        if(sqrDistance < closestSqr) { closestSqr = sqrDistance; closest = body; }
       }
       return closest;
     }
@@ -426,7 +425,7 @@ namespace SlayerMod
     protected override (string Sound, int Pose)[] Sounds { get; } = {
       ("SE_BTL_CMN_Impact_Catch", 0), ("SE_BTL_SLY_13", 2), ("SE_BTL_SLY_12", BitePose) };
     protected override (string Name, int Pose, float Scale, bool Follow)[] Effects { get; } = {
-      ("sly_409_attack01", BitePose, 1.5f, true) };
+      ("sly_409_attack01", BitePose, BloodScale, true) };
 
     const float BloodScale = 1.5f, BloodDrops = 2.5f, BloodRise = 1, BloodAhead = 0.6f, BloodTurn = 45;
 

@@ -21,10 +21,9 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
     static float PullPerMetre => Balance.Number("primary.steps[1].pull_per_metre_of_distance", 2.5f);
     static float MaxPull => Balance.Number("primary.steps[1].max_pull_speed", 12f);
     /// <summary>
-    /// Defaults to LaunchForward, so large victims get 70% of the pull unless the balance entry is
-    /// set.
+    /// Large victims get 70% of the pull unless the balance entry is set.
     /// </summary>
-    static float LargePull => Balance.Number("primary.steps[1].large_pull_multiplier", LaunchForward);
+    static float LargePull => Balance.Number("primary.steps[1].large_pull_multiplier", 0.7f);
     public void SetStep(int i) => _step = i;
 
     // three steps: sweep, thrust, stomp
@@ -48,7 +47,7 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
         ? new[] { (3, 5) }     // the thrust
         : new[] { (6, 7) };    // impact stomp
     protected override (string Name, int Pose, float Scale, bool Follow)[] Effects => _step == 0
-        ? new[] { ("sly_202_floor_impact01", 2, LaunchForward, false) } // sweep ground ring
+        ? new[] { ("sly_202_floor_impact01", 2, 0.7f, false) } // sweep ground ring
         : _step == 1
         ? new[] { ("sly_232_kidou", 5, 1f, true) }  // thrust swing slash
         : new[] { ("sly_233_attack01", 6, 1f, false) }; // stomp impact shock
@@ -83,7 +82,7 @@ public class Gentleman : SlayerAttack, SteppedSkillDef.IStepSetter {
     // the sweep pushes nothing; steps 1-2 push through ModifyHits
     protected override float PushAway => _step == 0 ? 0f : 1f;
     protected override PhysForceFlags ForceFlags => _step == 0
-        ? default(PhysForceFlags) : (PhysForceFlags)4;
+        ? default(PhysForceFlags) : PhysForceFlags.massIsOne;
     protected override float HitStop => _step == 2 ? 0.1f : 0.075f;  // stomp heavier
     protected override float AttackVolume => 0.5f;
     protected override string HitEffect => _step == 2 ? "cmn_hit_l" : "cmn_hit_m";

@@ -106,12 +106,12 @@ namespace SlayerMod
 
         protected override bool Build()
         {
-            var reach = Body.GetComponent<ChildLocator>();
-            if (!reach) return false;
+            var locator = Body.GetComponent<ChildLocator>();
+            if (!locator) return false;
 
             foreach (var name in new[] { "HandL", "HandR" })
             {
-                var hand = reach.FindChild(name);
+                var hand = locator.FindChild(name);
                 var root = new GameObject("jet_" + name).transform;
                 root.SetParent(transform, false);
 

@@ -108,7 +108,7 @@ namespace SlayerMod
             _centre = owner.corePosition;
 
             _left = Life;
-            _bounces = _hurts = 0;
+            _hurts = 0;
             _nextHurt = _nextEffect = 0f;
             _start = victim.corePosition;
             // Clearing _stunned makes the next step stun again for the time left.
@@ -287,8 +287,6 @@ namespace SlayerMod
             // Floors only: gravity would drag the rebound straight back into them.
             if (normal.y > 0.5f && _hurts < MaxBounces) _velocity.y = Mathf.Max(_velocity.y, FloorPop);
 
-            ++_bounces;
-
             // A bounce deals only until the count is spent and once its cooldown is over.
             bool dealing = _hurts < MaxBounces && Time.fixedTime >= _nextHurt;
 
@@ -343,7 +341,7 @@ namespace SlayerMod
         private float _risc;
         private bool _moving;
         private float _left, _nextHurt, _nextEffect, _radius, _height;
-        private int _bounces, _hurts;
+        private int _hurts;
     }
 
     // How strongly each size of body is carried, from zero (not at all) to one.
@@ -457,10 +455,10 @@ namespace SlayerMod
             _level = _carrier.Carrying.Value.Level;
             Vector3 forward = _level ? Vector3.ProjectOnPlane(_carrierVelocity, Vector3.up) : _carrierVelocity;
             // Below 1 m/s the carrier's facing decides which side to hold on.
-            Vector3 wake = forward.sqrMagnitude > 1f ? forward.normalized : _carrier.transform.forward;
+            Vector3 heading = forward.sqrMagnitude > 1f ? forward.normalized : _carrier.transform.forward;
 
             // Held just ahead of the carrier and a little above it.
-            Vector3 place = carrierPosition + Vector3.up + wake * (Ahead + _body.radius);
+            Vector3 place = carrierPosition + Vector3.up + heading * (Ahead + _body.radius);
             Vector3 pull = place - _body.corePosition;
 
             // Too far away: let go. A full hold never lets go.
@@ -484,7 +482,7 @@ namespace SlayerMod
 
             // Held level, the body keeps its own rising and falling.
             if (_level) given.y = _motor.velocity.y;
-            else if (cm && given.y > 0f) cm.Motor.ForceUnground(Smoothing);
+            else if (cm && given.y > 0f) cm.Motor.ForceUnground(0.1f);
 
             // Remembered so the hand-back can take it out again.
             _motor.velocityAuthority = _given = given;
@@ -509,7 +507,7 @@ namespace SlayerMod
         private const float Life = 1.5f;         // give up and let go after this
         private static float Damage => Balance.Percent("utility.follow_ups[0].wall_impact_damage_percent_under_universe", 4f);
         private static float Stun => Balance.Number("utility.follow_ups[0].wall_impact_stun_seconds_under_universe", 1f);
-        private static float StuckSeconds => Balance.Number("utility.follow_ups[0].wall_stick_seconds_under_universe", Life);
+        private static float StuckSeconds => Balance.Number("utility.follow_ups[0].wall_stick_seconds_under_universe", 1.5f);
         private const float Grace = 0.2f;       // don't give up before the flight gets going
         private const float MinSpeed = 10f;     // below this it isn't being thrown
         private const float Skin = 0.3f;        // the cast reaches this much further than the step
@@ -529,8 +527,8 @@ namespace SlayerMod
 
         public static void Begin(CharacterBody victim, CharacterBody owner)
         {
-            WallImpact i = victim.GetComponent<WallImpact>();
-            (i ? i : victim.gameObject.AddComponent<WallImpact>()).Restart(victim, owner);
+            WallImpact impact = victim.GetComponent<WallImpact>();
+            (impact ? impact : victim.gameObject.AddComponent<WallImpact>()).Restart(victim, owner);
         }
 
         /// <summary>
@@ -573,12 +571,12 @@ namespace SlayerMod
             Vector3 now = _motor.velocity;
             // A wall that already stopped the body this step still counts, at the speed it had the
             // step before.
-            Vector3 real = _last.sqrMagnitude > now.sqrMagnitude ? _last : now;
+            Vector3 fastest = _last.sqrMagnitude > now.sqrMagnitude ? _last : now;
             _last = now;
 
             // Below this speed the watch ends, except within the first Grace seconds, where it
             // waits.
-            if (real.magnitude < MinSpeed)
+            if (fastest.magnitude < MinSpeed)
             {
                 // Holds for a grace period at the start before deciding it's done.
                 if (_age > Grace) Destroy(this);
@@ -586,20 +584,20 @@ namespace SlayerMod
             }
 
             // The cast reaches one step plus Skin, with Sweep's own padding on top.
-            if (!HorizonBounce.Sweep(_body, _shape, real * dt + real.normalized * Skin, out RaycastHit hit)) return;
+            if (!HorizonBounce.Sweep(_body, _shape, fastest * dt + fastest.normalized * Skin, out RaycastHit hit)) return;
 
             // Walls only, not floors or ceilings.
             if (Mathf.Abs(hit.normal.y) > MaxSlope) return;
 
             // Only a real collision counts.
-            if (-Vector3.Dot(real, hit.normal) < MinSpeed) return;
+            if (-Vector3.Dot(fastest, hit.normal) < MinSpeed) return;
 
             // A nonzero crack also draws a ground crack on clients.
             SlayerNet.Broadcast("sly_wall_boundA", "SE_BTL_CMN_Hit_Grap_XL",
                                 hit.point, hit.normal, EffectScale, 0.5f * SlayerPassive.Loudness, CrackScale);
 
             // Where the body stands against the surface.
-            _stuckAt = _body.transform.position + real.normalized * Mathf.Max(hit.distance - Contact, 0f);
+            _stuckAt = _body.transform.position + fastest.normalized * Mathf.Max(hit.distance - Contact, 0f);
             _stuckLeft = StuckSeconds;
             Hold();
 

@@ -14,7 +14,7 @@ namespace SlayerMod
 
         private const int RisePose = 8;
         private const int LastHitPose = 11;
-        private static readonly (string Sound, int FrameOfPose)[] Rise =
+        private static readonly (string Sound, int Pose)[] Rise =
         {
             ("SE_BTL_SLY_05", RisePose),
             ("SE_BTL_CMN_Swing_Grap_Heavy_L", RisePose),
@@ -343,12 +343,11 @@ namespace SlayerMod
             _flight = dir * speed;
             // Into a steep surface the flight runs along it instead of into it.
             Vector3 from = characterBody.corePosition;
-            Vector3 along = dir;
             float reach = speed * dt + characterBody.radius + WallReach;
             // A normal with y below 0.7 is steeper than about 45.6 degrees. Such a surface has the
             // into-surface part projected out, while gentler slopes end the dive through
             // isGrounded.
-            if (Physics.Raycast(from, along, out var hit, reach, LayerIndex.world.mask)
+            if (Physics.Raycast(from, dir, out var hit, reach, LayerIndex.world.mask)
                 && hit.normal.y < 0.7f)
                 _flight = Vector3.ProjectOnPlane(_flight, hit.normal);
             // Below the stall speed the glide starts losing height.

@@ -156,7 +156,7 @@ namespace SlayerMod {
             AttackDirection = AimedLunge ? AimLunge() : FlatAim();
 
             if (isAuthority && characterDirection) characterDirection.forward = FlatAim();
-            if (Voice != null) PlaySound(Voice, .8f);
+            if (Voice != null) PlaySound(Voice, VoiceVolume);
 
             _effects = Effects;
             _sounds = Sounds;
@@ -327,7 +327,7 @@ namespace SlayerMod {
             _widened = group.hitBoxes[0].transform;
             _unwidened = _widened.localScale;
             // Only the box's X and Z scales grow, and OnExit restores the scale saved here.
-            float grow = 2f * radius / 1.08f;
+            float grow = 2f * radius / SlayerContent.ModelScale;
             _widened.localScale = _unwidened + new Vector3(grow, 0f, grow);
         }
 
@@ -399,7 +399,7 @@ namespace SlayerMod {
                 characterMotor.rootMotion += _momentum * dt;
                 // Each second keeps e^-5, about 0.7%, of the momentum, so about 37% is left after
                 // 0.2s. Below 0.1 m/s it is no longer applied.
-                _momentum *= Mathf.Exp(-5f * dt);
+                _momentum *= Mathf.Exp(-MomentumDecay * dt);
             }
 
             var (first, last) = LungePoses;
@@ -547,7 +547,7 @@ namespace SlayerMod {
                 Passive.RiscPerHit = RiscStacks;
                 Passive.BossDamage = BossDamage;
                 // Only the four skill-slot flags of the damage source are kept.
-                Passive.BossDamageSource = DamageType.damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special);
+                Passive.BossDamageSource = DamageType.damageSource & Risc.SkillSources;
             }
             if (!isAuthority) return;
             // Resets the Weapon machine so whatever it was running ends when the skill starts.

@@ -361,26 +361,26 @@ namespace SlayerMod
             {
                 return;
             }
-            float set = volume * Setting(ref _masterVolume, "volume_master")
+            float gain = volume * Setting(ref _masterVolume, "volume_master")
                 * Setting(ref _sfxVolume, "volume_sfx");
-            float damping = 0f;
+            float pan = 0f;
             Camera cam = Camera.main;
             // Without a main camera there is no distance fade and no panning.
             if (cam != null)
             {
                 Vector3 offset = position - cam.transform.position;
                 // Full volume up to 12 units, half at 57, silent from 102.
-                set *= Mathf.Clamp01(1f - (offset.magnitude - 12f) / 90f);
+                gain *= Mathf.Clamp01(1f - (offset.magnitude - 12f) / 90f);
                 // A sound at the camera isn't normalized and stays centred.
                 if (offset.sqrMagnitude > 0.01f)
                 {
                     // Between -0.5 and 0.5. A sound fully to the right keeps the right side at
                     // full and halves the left.
-                    damping = Vector3.Dot(offset.normalized, cam.transform.right) * 0.5f;
+                    pan = Vector3.Dot(offset.normalized, cam.transform.right) * 0.5f;
                 }
             }
             // Inaudible sounds aren't queued, so they cost no mix time.
-            if (set <= 0.001f)
+            if (gain <= 0.001f)
             {
                 return;
             }
@@ -389,8 +389,8 @@ namespace SlayerMod
                 Voices.Add(new Voice
                 {
                     Clip = clip,
-                    Left = set * Mathf.Min(1f, 1f - damping),
-                    Right = set * Mathf.Min(1f, 1f + damping),
+                    Left = gain * Mathf.Min(1f, 1f - pan),
+                    Right = gain * Mathf.Min(1f, 1f + pan),
                 });
             }
         }

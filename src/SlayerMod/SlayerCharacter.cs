@@ -80,9 +80,9 @@ namespace SlayerMod
                 // at takeoff marks a forward leap.
                 if (_wasGrounded) _airForward = flat.sqrMagnitude > 1f;
                 _airTime += dt;
-                string pose = _airForward ? "jumpF" : "jumpN";
+                string clip = _airForward ? "jumpF" : "jumpN";
                 // A vertical speed of exactly zero picks the Fall clip.
-                _rig.SetLocomotion(pose + (velocity.y > 0f ? "Rise" : "Fall"), speed: 1f, loop: false);
+                _rig.SetLocomotion(clip + (velocity.y > 0f ? "Rise" : "Fall"), speed: 1f, loop: false);
                 _wasGrounded = grounded;
                 return;
             }

@@ -247,14 +247,14 @@ public class SlayerContent : IContentPackProvider
         // The new model is built under the same base transform, and the locator is repointed
         // before the Mercenary model is destroyed.
         var locator = BodyPrefab.GetComponent<ModelLocator>();
-        var mercel = locator.modelTransform;
+        var mercModel = locator.modelTransform;
         var infos = new List<CharacterModel.RendererInfo>();
         var slayer = SlayerModel.Build("mdlSlayer", locator.modelBaseTransform, infos);
         locator.modelTransform = slayer.transform;
         slayer.transform.localScale = Vector3.one * ModelScale;
         // DestroyImmediate is used because Destroy waits until the end of the frame. Until then,
         // the old model would still be present for the rest of this frame's building.
-        Object.DestroyImmediate(mercel.gameObject);
+        Object.DestroyImmediate(mercModel.gameObject);
 
         AddModelComponents(slayer, infos, BodyPrefab.GetComponent<HealthComponent>());
     }

@@ -43,7 +43,7 @@ namespace SlayerMod {
         /// Start time of each line, measured from Show, plus one extra slot for the sign-off.
         /// </summary>
         private readonly float[] _lineAt = new float[Lines + 1];
-        private readonly string[][] _from = new string[Lines][];
+        private readonly string[][] _rows = new string[Lines][];
         private bool _showing, _warm;
         private float _shownAt, _endsAt;
         private int _spoken;
@@ -51,11 +51,11 @@ namespace SlayerMod {
 
         /// <summary>Without the haiku files nothing is loaded and nothing is shown.</summary>
         public static void Load(string dataDir) {
-            var music = Path.Combine(dataDir, "haiku.txt");
+            var haikuFile = Path.Combine(dataDir, "haiku.txt");
             var font = Path.Combine(dataDir, "haiku_font.txt");
             var page = Path.Combine(dataDir, "haiku_font.png");
-            if (!File.Exists(music) || !File.Exists(font) || !File.Exists(page)) return;
-            foreach (var line in File.ReadAllLines(music)) {
+            if (!File.Exists(haikuFile) || !File.Exists(font) || !File.Exists(page)) return;
+            foreach (var line in File.ReadAllLines(haikuFile)) {
                 var f = line.Split('\t');
                 // A row has seven tab-separated fields: clip number, three column texts, three
                 // subtitles. Rows with any other count are dropped.
@@ -65,9 +65,9 @@ namespace SlayerMod {
             _page.LoadImage(File.ReadAllBytes(page));
             foreach (var line in File.ReadAllLines(font)) {
                 var f = line.Split(' ');
-                float A(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
-                var x = A(1); var y = A(2); var w = A(3); var h = A(4);
-                Glyphs[(char)(ushort)int.Parse(f[0], CultureInfo.InvariantCulture)] =
+                float Field(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
+                var x = Field(1); var y = Field(2); var w = Field(3); var h = Field(4);
+                Glyphs[(char)int.Parse(f[0], CultureInfo.InvariantCulture)] =
                     new Glyph { Uv = new Rect(x / _page.width, 1f - (y + h) / _page.height, w / _page.width, h / _page.height), Width = w, Height = h };
                 _tallest = Mathf.Max(_tallest, h);
             }
@@ -89,7 +89,7 @@ namespace SlayerMod {
         private void Begin(float delay) {
             // Each line is drawn from its own random row, so one showing can mix lines of
             // different haiku.
-            for (var l = 0; l < Lines; l++) _from[l] = Haikus[UnityEngine.Random.Range(0, Haikus.Count)];
+            for (var l = 0; l < Lines; l++) _rows[l] = Haikus[UnityEngine.Random.Range(0, Haikus.Count)];
             _showing = true;
             enabled = true;
             _shownAt = Time.unscaledTime;
@@ -103,7 +103,7 @@ namespace SlayerMod {
         }
 
         /// <summary>Voice clip id of this line's haiku.</summary>
-        private string LineClip(int line) => "xh" + ((line + 1) * 100 + int.Parse(_from[line][0], CultureInfo.InvariantCulture)).ToString();
+        private string LineClip(int line) => "xh" + ((line + 1) * 100 + int.Parse(_rows[line][0], CultureInfo.InvariantCulture)).ToString();
 
         private void Update() {
             // _spoken runs from 0 to Lines. The last slot is the sign-off, and nothing plays after
@@ -137,10 +137,10 @@ namespace SlayerMod {
                 revealed = l;
                 // Columns step leftwards by a share of the screen height. At 1920×1080 they sit at
                 // x 1478.4, 1354.2 and 1230.
-                DrawColumn(_from[l][1 + l], Screen.width * FirstColumn - Screen.height * ColumnGap * l, f);
+                DrawColumn(_rows[l][1 + l], Screen.width * FirstColumn - Screen.height * ColumnGap * l, f);
             }
             // Only the newest revealed line shows its subtitle.
-            if (revealed >= 0) DrawSubtitle(_from[revealed][1 + Lines + revealed], fade);
+            if (revealed >= 0) DrawSubtitle(_rows[revealed][1 + Lines + revealed], fade);
             // GUI.color is global state, so it is reset for any later OnGUI drawing.
             GUI.color = Color.white;
         }
@@ -152,8 +152,8 @@ namespace SlayerMod {
             enabled = _showing;
             if (Haikus.Count == 0) return;
             var seen = new HashSet<char>();
-            foreach (var hokku in Haikus)
-                for (var l = Lines + 1; l < hokku.Length; l++) seen.UnionWith(hokku[l]);
+            foreach (var row in Haikus)
+                for (var l = Lines + 1; l < row.Length; l++) seen.UnionWith(row[l]);
             DrawSubtitle(new string(new List<char>(seen).ToArray()), 0f);
             // Every glyph shares the one sheet texture, so drawing a single column is enough to
             // use it.

@@ -133,7 +133,7 @@ namespace SlayerMod
             _body = Body;
             _skills = GetComponent<SkillLocator>();
             foreach (var genericSkill in GetComponents<GenericSkill>())
-                if (genericSkill.skillName == "SlayerSuperChoice") _superChoice = genericSkill;
+                if (genericSkill.skillName == SlayerContent.SuperSlotName) _superChoice = genericSkill;
             _bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             _body.onRecalculateStats += ShareSpecialStats;
         }

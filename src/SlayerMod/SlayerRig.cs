@@ -35,7 +35,7 @@ namespace SlayerMod
         readonly List<Part> _parts = new List<Part>();
         CharacterData _data;
 
-        ClipData _locomotion, _action, _shown;
+        ClipData _locomotion, _action;
         float _locoFrame, _actionFrame;
         float _locoSpeed = 1f, _actionSpeed = 1f;
         bool _locoLoop, _actionHold;

@@ -132,7 +132,7 @@ public class SuperMappaPunch : SlayerBodyAttack
     {
         get
         {
-            var fx = new List<(string effect, int frame, float scale, bool attached)>
+            var fx = new List<(string Name, int Pose, float Scale, bool Follow)>
             {
                 ("sly_502_wear_bat01", 19, 1, true),
                 ("sly_502_wear_bat02", 19, 1, true),

@@ -89,8 +89,8 @@ namespace SlayerMod
 		public override void OnDeserialize(NetworkReader reader)
 		{
 			base.OnDeserialize(reader);
-			var gameObject = reader.ReadGameObject();
-			Target = gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+			var targetObject = reader.ReadGameObject();
+			Target = targetObject ? targetObject.GetComponent<CharacterBody>() : null;
 		}
 
 		private void TeleportBehind()
@@ -183,7 +183,7 @@ namespace SlayerMod
 		private const int PunchPose = 36;
 		private const int BlastPose = 56;
 		private const int RecoverPose = 59;
-		private const float CrackScale2 = 1f;
+		private const float BlastCrackScale = 1f;
 
 		public static float BlastRadiusMetres => Balance.Number("super_options[2].explosion_radius_metres", 10f);
 
@@ -258,7 +258,7 @@ namespace SlayerMod
 			if (Physics.Raycast(transform.position + Vector3.up, Vector3.down, out var ground, 4f, LayerIndex.world.mask))
 			{
 				SlayerVfx.PlayAreaRing(ground.point, ground.normal, BlastRadiusMetres);
-				SlayerVfx.PlayGroundCrack(ground.point, ground.normal, CrackScale2);
+				SlayerVfx.PlayGroundCrack(ground.point, ground.normal, BlastCrackScale);
 			}
 			ShakeEmitter.CreateSimpleShakeEmitter(transform.position,
 				new Wave { amplitude = 5f, frequency = 26f, cycleOffset = 0f }, 0.5f, 40f, true);
@@ -377,7 +377,7 @@ namespace SlayerMod
 		/// Playback is scaled so the clip reaches pose 18 after ChargeSeconds, assuming 60 clip
 		/// frames per second; e.g. pose 18 at frame 90 gives 90 / 60 / 2.5 = 0.6.
 		/// </summary>
-		protected override float ClipRate => ClipInfo.FrameOfPose(18) / 60f / ChargeSeconds;
+		protected override float ClipRate => ClipInfo.FrameOfPose(SuperMappaPunch.ReleasePose) / 60f / ChargeSeconds;
 		protected override float CancelFraction => 2f;
 		protected override bool HoldAnimation(float frame) => frame >= LastChargeFrame;
 		protected override (string, int)[] Sounds => new[]
@@ -400,7 +400,7 @@ namespace SlayerMod
 		/// One frame before pose 18, so HoldAnimation freezes the clip just short of it while the
 		/// key stays down and "ready" can still become true.
 		/// </summary>
-		private float LastChargeFrame => ClipInfo.FrameOfPose(18) - 1f;
+		private float LastChargeFrame => ClipInfo.FrameOfPose(SuperMappaPunch.ReleasePose) - 1f;
 
 		public override void OnEnter()
 		{
